@@ -1,0 +1,182 @@
+using GraphConnector.Models;
+using MFiles.VAF.Configuration.Logging;
+using MFiles.VAF.MultiserverMode;
+using MFilesAPI;
+using System;
+using System.Runtime;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Policy;
+using ExternalConnection = Microsoft.Graph.Models.ExternalConnectors.ExternalConnection;
+
+namespace GraphConnector.Services
+{
+    /// <summary>
+    /// Stores each connection's state under keys of the form "&lt;connectionId&gt;.&lt;name&gt;" in
+    /// the vault shared settings of this application.
+    /// </summary>
+    public class ConnectionSharedStateService : IConnectionSharedStateService
+    {
+        private readonly ILogger logger;
+
+        /// <summary>
+        /// Called by VAF
+        /// </summary>
+        public ConnectionSharedStateService()
+        {
+            logger = LogManager.GetLogger(typeof(ConnectionSharedStateService));
+        }
+
+        /// <summary>
+        /// For unit testing
+        /// </summary>
+        public ConnectionSharedStateService(
+            ILogger logger)
+        {
+            this.logger = logger;
+        }
+
+        /// <summary>
+        /// A null connection leaves the stored count untouched; a missing or unparsable
+        /// "ingestedItemsCount" stores null, for example "1250" stores 1250 and "abc" stores null.
+        /// </summary>
+        public void SetIngestedItemsCount(ExternalConnection connection, Vault vault)
+        {
+            if (connection == null)
+                return;
+
+            SetSharedSetting(
+                vault,
+                connection.Id + ".IngestedItemsCount",
+                connection.AdditionalData.TryGetValue("ingestedItemsCount", out var ingestedItemsCount) &&
+                long.TryParse(ingestedItemsCount?.ToString(), out var databaseItemsCountLong) ?
+                    databaseItemsCountLong : (long?)null);
+        }
+
+        public void SetStateOnConnectionRetrievalError(string connectionId, Vault vault)
+        {
+            // Failure to read the connection is recorded as ErrorInCreation so creation is
+            // permitted again.
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInCreation);
+        }
+
+        public void SetStateOnCreateRequestStart(string connectionId, Vault vault)
+        {
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.CreatingConnection);
+        }
+
+        public void SetStateOnConnectionCreateRequestError(string connectionId, Vault vault)
+        {
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInCreation);
+        }
+
+        public void SetStateOnCreateRequestSuccess(string connectionId, Vault vault)
+        {
+            // Create request is asynchronous and we don't know when the creation started and ended exactly.
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ConnectionCreated);
+        }
+
+        public void SetStateOnSchemaRegistrationRequest(string connectionId, Vault vault)
+        {
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.RegisteringSchema);
+        }
+
+        /// <summary>
+        /// Only the operation id is stored here; the state key is set separately, so callers set
+        /// RegisteringSchema themselves.
+        /// </summary>
+        public void SetStateOnSchemaRegistrationRequestStart(string connectionId, string operationId, Vault vault)
+        {
+            SetSharedSetting(vault, connectionId + ".SchemaRegistrationOperation", operationId);
+        }
+
+        public void SetStateOnSchemaRegistrationSuccess(string connectionId, Vault vault)
+        {
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.Active);
+        }
+
+        public void SetStateOnSchemaRegistrationFailure(string connectionId, Vault vault)
+        {
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInSchemaRegistration);
+        }
+
+        public void SetStateOnConnectionDeleteRequestSuccess(string connectionId, Vault vault)
+        {
+            // Deletion request is asynchronous and we don't know when the deletion started and ended exactly.
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.Deleted);
+        }
+
+        public void SetStateOnConnectionDeleteRequestError(string connectionId, Vault vault)
+        {
+            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInDeletion);
+        }
+
+        public void SetStateAfterFullSync(string connectionId, Vault vault, DateTime timestamp)
+        {
+            SetSharedSetting(vault, connectionId + ".FullSyncTimestampUtc", timestamp);
+        }
+
+        public void SetStateAfterQuickSync(string connectionId, Vault vault, DateTime timestamp)
+        {
+            SetSharedSetting(vault, connectionId + ".QuickSyncTimestampUtc", timestamp);
+        }
+
+        /// <summary>
+        /// Four separate reads, so the values are not taken as one consistent snapshot if another
+        /// server writes in between.
+        /// </summary>
+        public ConnectionSharedState GetConnectionSharedState(string connectionId, Vault vault)
+        {
+            return new ConnectionSharedState()
+            {
+                ConnectionState = GetConnectionState(connectionId, vault),
+                LastFullSync = GetLastFullSyncTimestamp(connectionId, vault),
+                LastQuickSync = GetLastQuickSyncTimestamp(connectionId, vault),
+                IngestedItemsCount = GetConnectionIngestedItemsCount(connectionId, vault)
+            };
+        }
+
+        /// <summary>
+        /// A missing key yields the default value of ConnectionState.
+        /// </summary>
+        public ConnectionState GetConnectionState(string connectionId, Vault vault)
+        {
+            return SharedSettingsHelper.Get<ConnectionState>(vault, "GraphConnector.VaultApplication", connectionId + ".ConnectionState");
+        }
+
+        public string GetSchemaRegistrationOperationId(string connectionId, Vault vault)
+        {
+            return SharedSettingsHelper.Get<string>(vault, "GraphConnector.VaultApplication", connectionId + ".SchemaRegistrationOperation");
+        }
+
+        /// <summary>
+        /// Null when no count has been stored or the service reported none.
+        /// </summary>
+        private static long? GetConnectionIngestedItemsCount(string connectionId, Vault vault)
+        {
+            return SharedSettingsHelper.Get<long?>(vault, "GraphConnector.VaultApplication", connectionId + ".IngestedItemsCount");
+        }
+
+        public DateTime? GetLastFullSyncTimestamp(string connectionId, Vault vault)
+        {
+            return SharedSettingsHelper.Get<DateTime?>(vault, "GraphConnector.VaultApplication", connectionId + ".FullSyncTimestampUtc");
+        }
+
+        public DateTime? GetLastQuickSyncTimestamp(string connectionId, Vault vault)
+        {
+            return SharedSettingsHelper.Get<DateTime?>(vault, "GraphConnector.VaultApplication", connectionId + ".QuickSyncTimestampUtc");
+        }
+
+        /// <summary>
+        /// Every write goes to the same application namespace that the getters read from; changing
+        /// it here without the getters would make stored values unreadable.
+        /// </summary>
+        private void SetSharedSetting(Vault vault, string key, object value)
+        {
+            SharedSettingsHelper.Set<object>(vault, "GraphConnector.VaultApplication", key, value);
+            // Logger may be null when the test constructor is given null, hence the
+            // null-conditional call.
+            logger?.Debug($"Set shared setting {key} to: {value}");
+        }
+    }
+}
