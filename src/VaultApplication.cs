@@ -1,9 +1,6 @@
-using GraphConnector.AzureIdentity;
-using GraphConnector.AzureIdentity.Helper;
 using GraphConnector.Configuration;
 using GraphConnector.Dashboard;
 using GraphConnector.Exceptions;
-using GraphConnector.FieldProcessors;
 using GraphConnector.Helpers;
 using GraphConnector.Models;
 using GraphConnector.Services;

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.JsonPatch;
 using MFiles.VAF.Configuration;
 using MFilesAPI;
 using System.Collections.Generic;

@@ -11,7 +11,7 @@ namespace GraphConnector.Models
         {
             // Only if we're not yet sure if we've created the connection
             return
-                connectionState == ConnectionState.NotCreated ||
+                connectionState == ConnectionState.Draft ||
                 connectionState == ConnectionState.ErrorInCreation;
         }
 
@@ -21,7 +21,7 @@ namespace GraphConnector.Models
             // Schema may change until registration has started; RegisteringSchema and Active are
             // excluded because the schema is already sent.
             return
-                connectionState == ConnectionState.NotCreated ||
+                connectionState == ConnectionState.Draft ||
                 connectionState == ConnectionState.CreatingConnection ||
                 connectionState == ConnectionState.ConnectionCreated ||
                 connectionState == ConnectionState.ErrorInCreation ||
@@ -34,7 +34,7 @@ namespace GraphConnector.Models
             // Deletion needs a connection that may exist remotely, so states before or during
             // creation, and Deleted itself, are ruled out; ErrorInDeletion still allows a retry.
             return
-                connectionState != ConnectionState.NotCreated &&
+                connectionState != ConnectionState.Draft &&
                 connectionState != ConnectionState.CreatingConnection &&
                 connectionState != ConnectionState.Deleted &&
                 connectionState != ConnectionState.ErrorInCreation;
@@ -44,7 +44,7 @@ namespace GraphConnector.Models
             this ConnectionState connectionState)
         {
             return 
-                connectionState == ConnectionState.NotCreated ||
+                connectionState == ConnectionState.Draft ||
                 connectionState == ConnectionState.ErrorInCreation;
         }
 

@@ -1,6 +1,7 @@
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Models.ExternalConnectors;
+using Identity = Microsoft.Graph.Models.ExternalConnectors.Identity;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using GraphConnector.Services.Graph;
 using MFiles.VAF.AppTasks;
 using MFiles.VAF.Configuration.Logging;
 

@@ -257,7 +257,7 @@ namespace GraphConnector.Services.Sync
                     obj,
                     connectionId,
                     schema,
-                    includeTemporaryAccess: false);
+                    overrideMFilesAdminReadOption: false);
 
                 // Don't bother uploading an ExternalItem if it has no Acl - items must have ACLs
                 if (item?.Acl == null || !item.Acl.Any())
@@ -675,7 +675,7 @@ namespace GraphConnector.Services.Sync
                             obj,
                             connectionSettings.Id,
                             schema,
-                            includeTemporaryAccess: false);
+                            overrideMFilesAdminReadOption: false);
 
                         // Don't bother uploading an ExternalItem if it has no Acl - items must have ACLs
                         if (item?.Acl == null || !item.Acl.Any())
@@ -864,7 +864,7 @@ namespace GraphConnector.Services.Sync
                     obj, 
                     connectionId, 
                     schema, 
-                    includeTemporaryAccess: false);
+                    overrideMFilesAdminReadOption: false);
 
                 // Don't bother uploading an ExternalItem if it has no Acl - items must have ACLs
                 if (item?.Acl == null || !item.Acl.Any())

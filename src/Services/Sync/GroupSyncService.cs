@@ -420,7 +420,7 @@ namespace GraphConnector.Services.Sync
 				var graphMember = UserGroupHelpers.ToIdentity(mfilesMember);
 
 				// Check user exist in Microsoft Graph before adding it to group
-				if (mfilesMember.Type == MFilesIdentityType.TypeUser)
+				if (mfilesMember.Type == MFilesIdentityType.User)
 				{
 					// Blocks on the async call, so the sync runs one member at a time.
 					var graphUser = _graphService?.GetUserAsync(mfilesMember.Id)?.GetAwaiter().GetResult();

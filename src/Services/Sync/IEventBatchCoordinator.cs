@@ -1,7 +1,7 @@
 namespace GraphConnector.Services.Sync
 {
     /// <summary>
-    /// Interface for coordinating event batching operations.
+    /// Coordinates batching and throttling of Graph API operations triggered by M-Files events.
     /// </summary>
     public interface IEventBatchCoordinator
     {

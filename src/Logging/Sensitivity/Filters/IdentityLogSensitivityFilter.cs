@@ -4,7 +4,7 @@ using System.Linq;
 using MFiles.VAF.Configuration.Logging;
 using MFiles.VAF.Configuration.Logging.SensitivityFilters;
 using Microsoft.Graph.Models.ExternalConnectors;
-using static GraphConnector.NLog.GraphConnectorExtensionsNLogManager;
+using static GraphConnector.GraphConnectorExtensionsNLogManager;
 using GraphConnector.Helpers;
 
 namespace GraphConnector.Logging.Sensitivity.Filters
