@@ -757,6 +757,19 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
 
     #region Status Dashboard
 
+    /// <summary>
+    /// Each error of the configured connections is a finding, so an invalid configuration cannot be saved.
+    /// </summary>
+    protected override IEnumerable<ValidationFinding> CustomValidation(Vault vault, AppConfiguration config)
+    {
+        foreach (var finding in base.CustomValidation(vault, config) ?? Enumerable.Empty<ValidationFinding>())
+            yield return finding;
+
+        if (config != null && !config.ValidateConfiguredConnections(vault, out var errors))
+            foreach (var error in errors)
+                yield return new ValidationFinding(ValidationFindingType.Error, nameof(AppConfiguration), error);
+    }
+
     /// <inheritdoc />
     public override IEnumerable<IDashboardContent> GetStatusDashboardRootItems(IConfigurationRequestContext context)
     {
@@ -1152,6 +1165,15 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
             if (!TryCreateConnection(connectionId))
             {
                 ReportFailure(job, "Error creating connection.");
+                return;
+            }
+
+            var groupSyncService = container?.Resolve<IGroupSyncService>()
+                                   ?? throw new FatalException($"Unable to resolve {typeof(IGroupSyncService)}");
+            job?.Update(75, "Syncing user groups");
+            if (!groupSyncService.SyncUserGroups(connectionId, job.Vault))
+            {
+                ReportFailure(job, "Error syncing user groups.");
                 return;
             }
 

@@ -110,9 +110,16 @@ namespace MFiles.VAF.AppTasks
 
         /// <summary>The queue IDs that the application declares with [TaskQueue].</summary>
         public IEnumerable<string> QueueIds =>
-            application.GetType().GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)
+            Hierarchy(application.GetType())
+                .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Where(f => f.IsLiteral && f.GetCustomAttribute<TaskQueueAttribute>() != null)
                 .Select(f => (string)f.GetRawConstantValue());
+
+        private static IEnumerable<Type> Hierarchy(Type type)
+        {
+            for (; type != null; type = type.BaseType)
+                yield return type;
+        }
 
         /// <summary>The application's task processors by queue and task type.</summary>
         public IEnumerable<(MethodInfo Method, TaskProcessorAttribute Processor)> Processors =>

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using MFiles.VAF.AppTasks;
 using MFiles.VAF.Configuration;
@@ -76,7 +77,8 @@ namespace MFiles.VAF.Extensions
 
         public virtual IDashboardContent GetApplicationOverviewDashboardContent(IConfigurationRequestContext context)
         {
-            var name = GetType().Assembly.GetName();
+            var name = typeof(ConfigurableVaultApplicationBase<TConfiguration>).IsAssignableFrom(GetType().BaseType) && GetType().BaseType != typeof(ConfigurableVaultApplicationBase<TConfiguration>)
+                ? GetType().BaseType.Assembly.GetName() : GetType().Assembly.GetName();
             var status = License?.LicenseStatus.ToString().Replace("MFApplicationLicenseStatus", "") ?? "Not installed";
             return new DashboardPanelEx
             {
@@ -186,7 +188,7 @@ namespace MFiles.VAF.Extensions
                 var attribute = property.GetCustomAttribute<RecurringOperationConfigurationAttribute>();
                 if (attribute != null)
                     yield return (attribute, value as Frequency);
-                else if (property.PropertyType.IsClass && property.PropertyType.Namespace?.StartsWith("System") == false && property.PropertyType != type)
+                else if (property.PropertyType.GetCustomAttribute<DataContractAttribute>() != null && property.PropertyType != type)
                     foreach (var nested in RecurringOperations(property.PropertyType, value))
                         yield return nested;
             }
@@ -195,7 +197,7 @@ namespace MFiles.VAF.Extensions
         /// <summary>The [RequireWhen] members, asked of their owners, that are required and empty.</summary>
         private static IEnumerable<string> ConditionalRequirementErrors(object owner, string path)
         {
-            if (owner == null || owner is string || owner.GetType().Namespace?.StartsWith("System") == true) yield break;
+            if (owner?.GetType().GetCustomAttribute<DataContractAttribute>() == null) yield break;
             foreach (var property in owner.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0))
             {
                 var value = property.GetValue(owner);
@@ -207,7 +209,7 @@ namespace MFiles.VAF.Extensions
                     if (empty && requirement.IsRequired(owner))
                         yield return $"{path}{property.Name} is required: {requirement.Description}";
                 }
-                if (value != null && property.PropertyType.IsClass && property.PropertyType.Namespace?.StartsWith("System") == false)
+                if (property.GetCustomAttribute<DataMemberAttribute>() != null)
                     foreach (var error in ConditionalRequirementErrors(value, $"{path}{property.Name}."))
                         yield return error;
             }
