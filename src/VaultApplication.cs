@@ -239,10 +239,13 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
         // The base call applies the new configuration first. The checks below compare it against
         // oldConfiguration and throw to reject an invalid change.
         base.OnConfigurationUpdated(oldConfiguration, isValid, updateExternals);
-        ApplicationConfiguration = Configuration;
         
         OnConnectionDetailsChanged(oldConfiguration);
         OnSchemaChanged(oldConfiguration);
+
+        // The static copy follows only a configuration that passed the checks above, so services
+        // never read a rejected one.
+        ApplicationConfiguration = Configuration;
     }
     private void OnSchemaChanged(AppConfiguration? oldConfiguration)
     {

@@ -48,18 +48,19 @@ namespace MFiles.VAF.Hosting
         /// <summary>Validates and applies a configuration; returns the reasons it was refused, none when it was applied.</summary>
         public List<string> SaveConfiguration(string configurationJson) => Application.SaveConfiguration(configurationJson);
 
-        public void CheckIn(int type, int id) => Raise(MFEventHandlerType.MFEventHandlerAfterCheckInChangesFinalize, type, id);
+        public void CheckIn(int type, int id) => Raise(MFEventHandlerType.MFEventHandlerAfterCheckInChangesFinalize, Latest(type, id));
 
         public void Delete(int type, int id)
         {
             Find(type, id).Deleted = true;
-            Raise(MFEventHandlerType.MFEventHandlerAfterDeleteObject, type, id);
+            Raise(MFEventHandlerType.MFEventHandlerAfterDeleteObject, Latest(type, id));
         }
 
         public void Destroy(int type, int id)
         {
-            Vault.Objects.Remove(Find(type, id));
-            Raise(MFEventHandlerType.MFEventHandlerAfterDestroyObject, type, id);
+            var obj = Find(type, id);
+            Vault.Objects.Remove(obj);
+            Raise(MFEventHandlerType.MFEventHandlerAfterDestroyObject, new ObjVer { Type = type, ID = id, Version = obj.Versions.Count });
         }
 
         /// <summary>Queues the recurring operation with the task type at once, as the dashboard's run-now does.</summary>
@@ -80,9 +81,10 @@ namespace MFiles.VAF.Hosting
 
         private VaultObject Find(int type, int id) => Vault.FindObject(type, id) ?? throw new InvalidOperationException($"Object {type}-{id} not found.");
 
-        private void Raise(MFEventHandlerType eventType, int type, int id)
+        private ObjVer Latest(int type, int id) => new ObjVer { Type = type, ID = id, Version = Find(type, id).Versions.Count };
+
+        private void Raise(MFEventHandlerType eventType, ObjVer objVer)
         {
-            var objVer = new ObjVer { Type = type, ID = id, Version = Find(type, id).Versions.Count };
             var environment = new EventHandlerEnvironment { Vault = Vault, ObjVer = objVer, ObjVerEx = new ObjVerEx(Vault, objVer) };
             foreach (var method in Application.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                          .Where(m => m.GetCustomAttributes<EventHandlerAttribute>().Any(a => a.EventType == eventType)))
