@@ -262,7 +262,7 @@ namespace GraphConnector.Configuration
                 if (!ValidateSchemaPresence(schemaProperties, errors))
                     return;
 
-                var propertyNames = new HashSet<string>();
+                var propertyNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var labeledTitle = 0;
                 var anySearchable = false;
 

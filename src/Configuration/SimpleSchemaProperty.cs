@@ -133,8 +133,10 @@ namespace GraphConnector.Configuration
             }
 
             // A match on any one of ID, alias or GUID counts as equal, so two identifiers sharing
-            // only an alias are equal.
-            return current.ID == other.ID || current.Alias == other.Alias || current.Guid == other.Guid;
+            // only an alias are equal. An unset ID, alias or GUID matches nothing.
+            return (current.IsResolved && current.ID == other.ID) ||
+                   (!string.IsNullOrEmpty(current.Alias) && current.Alias == other.Alias) ||
+                   (!string.IsNullOrEmpty(current.Guid) && current.Guid == other.Guid);
         }
 
         public override bool Equals(object obj)

@@ -57,7 +57,9 @@ namespace GraphConnector.Services
             var throttlingHandler = new ThrottlingHandler(new HttpClientHandler(), 5, 1000);
             // Handlers are chained inside each other. ServiceUnavailableHandler wraps
             // ThrottlingHandler, which wraps a fresh HttpClientHandler, and each gets the same 5
-            // and 1000 arguments. Only the outer handler is appended to the default pipeline.
+            // and 1000 arguments. Only the outer handler is appended to the default pipeline, and
+            // the throttling handler is passed on as the pipeline's final handler, so that the
+            // factory keeps it inside the outer one.
             var serviceUnavailableHandler = new ServiceUnavailableHandler(throttlingHandler, 5, 1000);
             pipelineHandlers.Add(serviceUnavailableHandler);
 
@@ -69,7 +71,7 @@ namespace GraphConnector.Services
             }
 
             // Create new HttpClient and GraphServiceClient
-            httpClient = GraphClientFactory.Create(pipelineHandlers);
+            httpClient = GraphClientFactory.Create(pipelineHandlers, finalHandler: throttlingHandler);
             // The same httpClient also carries the hand-built schema registration request, so it
             // goes through the same pipeline handlers as SDK calls.
             graphClient = new GraphServiceClient(httpClient, authenticationProvider, endpoint);

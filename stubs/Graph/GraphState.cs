@@ -77,8 +77,28 @@ public sealed class GraphState
     /// default 1; 0 lets GraphService's poll (which waits 5 seconds between reads) finish at its first read.</summary>
     public int InProgressReads { get; set; } = 1;
 
-    /// <summary>Forgets all connections and logged changes (the directory stays).</summary>
-    public void Reset() { lock (this) { connections.Clear(); changes.Clear(); } }
+    private readonly ConcurrentQueue<(int Status, string RetryAfter)> faults = new();
+
+    /// <summary>Answers the next requests, whatever they ask, with this status (429 or 503) and Retry-After value
+    /// (seconds or an HTTP date; null sends none), as Graph does when it throttles or is unavailable.</summary>
+    public void FailNext(int status, string retryAfter = null, int times = 1)
+    {
+        for (var i = 0; i < times; i++) faults.Enqueue((status, retryAfter));
+    }
+
+    /// <summary>How many requests were answered with a fault from FailNext.</summary>
+    public int FaultsServed => faultsServed;
+    private int faultsServed;
+
+    internal bool TryTakeFault(out (int Status, string RetryAfter) fault)
+    {
+        if (!faults.TryDequeue(out fault)) return false;
+        Interlocked.Increment(ref faultsServed);
+        return true;
+    }
+
+    /// <summary>Forgets all connections, logged changes and pending faults (the directory stays).</summary>
+    public void Reset() { lock (this) { connections.Clear(); changes.Clear(); faults.Clear(); faultsServed = 0; } }
 
     public JsonObject FindUser(string key) => Users.FirstOrDefault(u => new[] { "id", "userPrincipalName", "mail" }
         .Any(k => u[k] is JsonValue v && v.TryGetValue<string>(out var s) && string.Equals(s, key, StringComparison.OrdinalIgnoreCase)));

@@ -45,6 +45,13 @@ public sealed class StandInServer : IDisposable
         var api = new GraphApi(state);
         app.Run(async ctx =>
         {
+            if (state.TryTakeFault(out var fault))
+            {
+                ctx.Response.StatusCode = fault.Status;
+                if (fault.RetryAfter != null) ctx.Response.Headers.RetryAfter = fault.RetryAfter;
+                await ctx.Response.WriteAsJsonAsync(new JsonObject { ["error"] = new JsonObject { ["code"] = fault.Status == 429 ? "TooManyRequests" : "ServiceUnavailable", ["message"] = "Fault injected by the test." } });
+                return;
+            }
             Reply reply;
             try
             {
