@@ -296,20 +296,20 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
         var sharedStateService = container?.Resolve<IConnectionSharedStateService>()
                                  ?? throw new FatalException($"Unable to resolve {typeof(IConnectionSharedStateService)}");
 
+        var slot = 0;
         foreach(var connectionSettings in Configuration?.GetConnectionSettings() ?? Array.Empty<ConnectionSettings>())
         {
+            // The previous settings are those of the same slot, and the state is that of their
+            // connection, so a changed ID is compared against the connection it would replace.
+            var oldConnectionSettings = oldConfiguration?.GetConnectionSettings(slot++);
             if(connectionSettings == null) continue;
             
             // Locked connection details are enforced only in states that do not allow changes. A
             // connection that was never created can still be renamed or re-targeted.
-            if (!sharedStateService.GetConnectionState(connectionSettings.Id, PermanentVault).AllowsConnectionDetailsChange())
+            if (!sharedStateService.GetConnectionState(oldConnectionSettings?.Id ?? connectionSettings.Id, PermanentVault).AllowsConnectionDetailsChange())
             {
-                var oldConnectionSettings =
-                    oldConfiguration?.TryGetConnectionSettings(connectionSettings.Id);
                 if (oldConnectionSettings != null)
                 {
-                    // The previous settings are looked up by this same ID, so this check guards
-                    // against a lookup that returns a different entry.
                     if(oldConnectionSettings.Id != connectionSettings.Id)
                         throw new InvalidOperationException("Connection id cannot be changed after connection has been created!");
                     if(oldConnectionSettings.Name != connectionSettings.Name || oldConnectionSettings.Description != connectionSettings.Description)

@@ -98,6 +98,9 @@ namespace GraphConnector.Services
         public void SetStateOnSchemaRegistrationFailure(string connectionId, Vault vault)
         {
             SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInSchemaRegistration);
+            // The failed operation is forgotten, so the next registration sends the schema anew
+            // instead of resuming it.
+            SetSharedSetting(vault, connectionId + ".SchemaRegistrationOperation", null);
         }
 
         public void SetStateOnConnectionDeleteRequestSuccess(string connectionId, Vault vault)

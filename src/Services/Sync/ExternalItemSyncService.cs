@@ -335,7 +335,8 @@ namespace GraphConnector.Services.Sync
 
             var success = true;
             // The search reruns with the previous conditions, so objects that matched under the
-            // old settings are found. Object type and id still come from the current settings.
+            // old settings are found. Object type and id still come from the current settings, and
+            // objects that also match the current conditions stay.
             var additionalConditions = oldConnectionSettings.AdditionalSearchConditions?.ToApiObject(vault);
 
             // We don't want to have to load the entire external index in to memory.
@@ -344,7 +345,7 @@ namespace GraphConnector.Services.Sync
             ExecuteActionForSearch(
                 vault,
                 (int)connectionSettings.ObjectType,
-                obj => success = DeleteItem(connectionSettings.Id, obj.ObjVer, loggingContext) && success,
+                obj => success = (ObjectMatchesConnectionConditions(connectionSettings.Id, obj) || DeleteItem(connectionSettings.Id, obj.ObjVer, loggingContext)) && success,
                 segmentSize: batchSize,
                 additionalSearchConditions: additionalConditions); // rerun the search based on the old search conditions
 

@@ -1,0 +1,137 @@
+// Jobs 2, 3 and 16: the dashboard, saving a configuration and log masking, through the host.
+using System.Linq;
+using GraphConnector.Models;
+using MFiles.VAF.AppTasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GraphConnector.Tests.Jobs
+{
+    [Collection("Jobs")]
+    public class ConfigurationTests
+    {
+        private readonly GraphFixture graph;
+
+        public ConfigurationTests(GraphFixture graph) => this.graph = graph;
+
+        /// <summary>Job 2: each state shows its name and the commands it allows, next to the asynchronous operations
+        /// and logging panels.</summary>
+        [Theory]
+        [InlineData(ConnectionState.Draft, "Draft", "Create0")]
+        [InlineData(ConnectionState.ErrorInCreation, "Error In Creation", "Create0")]
+        [InlineData(ConnectionState.CreatingConnection, "Creating Connection", "")]
+        [InlineData(ConnectionState.ConnectionCreated, "Connection Created", "RegisterSchema0 Delete0")]
+        [InlineData(ConnectionState.RegisteringSchema, "Registering Schema (may take ~10 minutes)", "RegisterSchema0 Delete0")]
+        [InlineData(ConnectionState.ErrorInSchemaRegistration, "Error In Schema Registration", "RegisterSchema0 Delete0")]
+        [InlineData(ConnectionState.Active, "Active", "SyncAcls0 SyncData0 PurgeData0 Delete0")]
+        [InlineData(ConnectionState.ErrorInDeletion, "Error In Deletion", "Delete0")]
+        [InlineData(ConnectionState.Deleted, "Deleted", "")]
+        public void Dashboard_shows_the_commands_of_each_state(ConnectionState state, string text, string commands)
+        {
+            using var h = new JobHost(graph);
+            h.State = state;
+
+            var html = h.Host.DashboardHtml();
+
+            Assert.Equal(commands, string.Join(" ", JobHost.Commands(html)));
+            Assert.Contains($"State: {text}", html);
+            Assert.Contains("<h2>Asynchronous Operations</h2>", html);
+            Assert.Contains($"Logging is enabled. Log file: {h.LogDir}/graphconnector.log", html);
+        }
+
+        /// <summary>Jobs 2 and 3 (issue 5): an invalid connection shows its errors and no commands, and saving it is
+        /// refused with its "Error in Connection (i)" messages.</summary>
+        [Fact]
+        public void Invalid_connection_shows_its_errors_and_cannot_be_saved()
+        {
+            void Invalid(JObject c)
+            {
+                c["Connection1"]["Id"] = "x";
+                c["Connection1"]["AdditionalSearchConditions"] = new JArray();
+            }
+            using var h = new JobHost(graph, Invalid);
+
+            var html = h.Host.DashboardHtml();
+            var errors = h.Save(Invalid);
+
+            Assert.Empty(JobHost.Commands(html));
+            Assert.Contains("Connection configuration contains the following errors:", html);
+            Assert.Contains("<li>Please configure at least one search condition for Vault documents.</li>", html);
+            Assert.Equal(2, errors.Count);
+            Assert.All(errors, e => Assert.Contains("Error in Connection (0): ", e));
+            Assert.Contains(errors, e => e.Contains("The ID of Vault documents is not correctly configured."));
+            Assert.Contains(errors, e => e.Contains("Please configure at least one search condition for Vault documents."));
+        }
+
+        /// <summary>Job 3: before creation the details and properties can change; once created, the ID, name,
+        /// description and object type are locked and the conditions can't be emptied; once the schema is registered
+        /// the properties are locked too.</summary>
+        [Fact]
+        public void Saving_a_configuration_respects_the_locks_of_each_state()
+        {
+            using var h = new JobHost(graph);
+            JArray Properties(params int[] ids) => new JArray(ids.Select(id => new JObject { ["PropertyDef"] = id }));
+            Assert.Empty(h.Save(c =>
+            {
+                c["Connection1"]["Name"] = "Renamed before creation";
+                c["Connection1"]["SimpleProperties"] = Properties(1021);
+            }));
+            Assert.Empty(h.Save(null));
+
+            h.State = ConnectionState.ConnectionCreated;
+            foreach (var (member, value) in new (string, JToken)[] { ("Name", "Renamed"), ("Description", "Other"), ("ObjectType", 1) })
+                Assert.Equal(new[] { "Connection MFilesDocs already exists and cannot be changed!" }, h.Save(c => c["Connection1"][member] = value));
+            Assert.Contains("Error in Connection (0): Please configure at least one search condition",
+                Assert.Single(h.Save(c => c["Connection1"]["AdditionalSearchConditions"] = new JArray())));
+            Assert.Empty(h.Save(c => c["Connection1"]["SimpleProperties"] = Properties(1020)));
+
+            h.State = ConnectionState.Active;
+            Assert.Equal(new[] { "Properties cannot be added or removed because schema for connection MFilesDocs is already registered!" },
+                h.Save(c => c["Connection1"]["SimpleProperties"] = Properties(1020, 1021)));
+            Assert.Equal(new[] { "Properties cannot be modified because schema for connection MFilesDocs is already registered!" },
+                h.Save(c => c["Connection1"]["SimpleProperties"] = Properties(1021)));
+            Assert.NotEmpty(h.Save(c => c["Connection1"]["Id"] = "RenamedDocs"));
+        }
+
+        /// <summary>Job 3: changed search conditions queue DeleteNonMatchingAdditionalSearchItems, which removes the items
+        /// that no longer match and then syncs: of Project = Alpha (0-1, 0-5), only 0-5 has more than five pages.</summary>
+        [Fact]
+        public void Changed_conditions_remove_the_items_that_no_longer_match()
+        {
+            using var h = new JobHost(graph);
+            h.ActivateAndSync();
+
+            Assert.Empty(h.Save(c => c["Connection1"]["AdditionalSearchConditions"] =
+                new JArray(new JObject { ["propertyDef"] = 1021, ["conditionType"] = "GreaterThan", ["value"] = 5 })));
+            var outcome = h.Host.RunTasks().Single();
+            h.WaitFor(() => h.ItemIds.SequenceEqual(new[] { "0-5" }), 3);
+
+            Assert.Equal(("DeleteNonMatchingAdditionalSearchItems", TaskProcessingJobResult.Complete, "Deleted and synced data based on newly configured search conditions"),
+                (outcome.TaskType, outcome.Result, outcome.Details));
+            Assert.Equal(new[] { "0-5" }, h.ItemIds);
+        }
+
+        /// <summary>Job 16: an identity in a log message ("Added as member" of the group sync, at Debug) is masked by the
+        /// sensitivity level and flags, in the connection's own log file.</summary>
+        [Theory]
+        [InlineData("Medium", "HIDE_USER_EMAILS", JobHost.Bob)]
+        [InlineData("Medium", "HIDE_USER_ENTRA_IDS", "********-****-****-****-************")]
+        [InlineData("Low", null, "********-****-****-****-************")]
+        public void Log_masks_identities_by_level_and_flags(string level, string flag, string shownId)
+        {
+            using var h = new JobHost(graph, c =>
+            {
+                c["LoggingConfiguration"]["SensitivityLevel"] = level;
+                c["LoggingConfiguration"]["SensitivityFlags"] = flag == null ? new JArray() : new JArray(flag);
+            });
+
+            h.Run("Create0");
+
+            var log = h.Log(JobHost.Id);
+            Assert.Contains($"Added as member User {shownId}", log);
+            Assert.Contains("Added as member ExternalGroup 101", log);
+            if (shownId != JobHost.Bob) Assert.DoesNotContain(JobHost.Bob, log);
+            Assert.DoesNotContain("Added as member", h.Log("default"));
+        }
+    }
+}
