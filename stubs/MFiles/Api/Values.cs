@@ -74,13 +74,6 @@ namespace MFilesAPI
         public int Version { get; set; }
         public ObjID ObjID => new ObjID { Type = Type, ID = ID };
 
-        public void SetIDs(int type, int id, int version)
-        {
-            Type = type;
-            ID = id;
-            Version = version;
-        }
-
         public override string ToString() => $"({Type}-{ID}-{Version})";
     }
 
@@ -104,11 +97,8 @@ namespace MFilesAPI
 
     public class ObjectVersion
     {
-        public ObjVer ObjVer { get; set; }
         public ObjectFiles Files { get; set; } = new ObjectFiles();
         public bool SingleFile => Files.Count == 1;
-        public bool Deleted { get; set; }
-        public string VersionComment { get; set; }
     }
 
     public class PropertyDef

@@ -32,12 +32,7 @@ namespace MFiles.VAF.Common
             get
             {
                 var data = Data ?? throw new InvalidOperationException($"Object version {ObjVer} not found.");
-                var info = new ObjectVersion
-                {
-                    ObjVer = new ObjVer { Type = Type, ID = ID, Version = data.Version },
-                    Deleted = Vault.FindObject(Type, ID)?.Deleted ?? false,
-                    VersionComment = data.VersionComment
-                };
+                var info = new ObjectVersion();
                 info.Files.AddRange(data.Files);
                 return info;
             }

@@ -41,11 +41,9 @@ namespace MFiles.VAF
         public LicenseManagerBase(LicenseDecoder decoder) => Decoder = decoder;
         public LicenseDecoder Decoder { get; }
         public MFApplicationLicenseStatus LicenseStatus { get; private set; } = MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled;
-        public TContent Content { get; private set; }
 
         public void Evaluate(Vault vault, bool allowGracePeriod)
         {
-            Content = null;
             LicenseStatus = MFApplicationLicenseStatus.MFApplicationLicenseStatusNotInstalled;
         }
     }
