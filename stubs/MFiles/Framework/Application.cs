@@ -57,15 +57,13 @@ namespace MFiles.VAF.Extensions
 
         protected virtual void OnConfigurationUpdated(TConfiguration oldConfiguration, bool isValid, bool updateExternals)
         {
-            ApplyLoggingConfiguration();
-            ScheduleRecurringOperations();
+            ApplyConfiguration(false);
         }
 
         public override void StartOperations(Vault vaultPersistent)
         {
             PermanentVault = vaultPersistent;
-            ApplyLoggingConfiguration();
-            ScheduleRecurringOperations();
+            ApplyConfiguration(true);
         }
 
         protected override void StartApplication() { }
@@ -77,8 +75,11 @@ namespace MFiles.VAF.Extensions
 
         public virtual IDashboardContent GetApplicationOverviewDashboardContent(IConfigurationRequestContext context)
         {
-            var name = typeof(ConfigurableVaultApplicationBase<TConfiguration>).IsAssignableFrom(GetType().BaseType) && GetType().BaseType != typeof(ConfigurableVaultApplicationBase<TConfiguration>)
-                ? GetType().BaseType.Assembly.GetName() : GetType().Assembly.GetName();
+            // The application is the class right above this base; a subclass of it (a test's) keeps its name.
+            var type = GetType();
+            while (type.BaseType != typeof(ConfigurableVaultApplicationBase<TConfiguration>))
+                type = type.BaseType;
+            var name = type.Assembly.GetName();
             var status = License?.LicenseStatus.ToString().Replace("MFApplicationLicenseStatus", "") ?? "Not installed";
             return new DashboardPanelEx
             {
@@ -137,7 +138,7 @@ namespace MFiles.VAF.Extensions
             catch (Exception e)
             {
                 Configuration = old;
-                ScheduleRecurringOperations();
+                ApplyConfiguration(false);
                 return new List<string> { e.Message };
             }
         }
@@ -152,6 +153,13 @@ namespace MFiles.VAF.Extensions
 
         private static TConfiguration Deserialize(string json) => JsonConvert.DeserializeObject<TConfiguration>(json ?? "{}") ?? new TConfiguration();
 
+        /// <summary>Applies the current configuration's logging and recurring schedules; startup also queues the operations that run on vault start-up.</summary>
+        private void ApplyConfiguration(bool startup)
+        {
+            ApplyLoggingConfiguration();
+            ScheduleRecurringOperations(startup);
+        }
+
         private void ApplyLoggingConfiguration()
         {
             var logging = (Configuration as IConfigurationWithLoggingConfiguration)?.GetLoggingConfiguration();
@@ -161,7 +169,7 @@ namespace MFiles.VAF.Extensions
             LogManager.Current.Initialize(logging);
         }
 
-        private void ScheduleRecurringOperations()
+        private void ScheduleRecurringOperations(bool startup)
         {
             lock (timers)
             {
@@ -171,7 +179,7 @@ namespace MFiles.VAF.Extensions
                 {
                     var interval = frequency?.Interval;
                     if (interval == null || interval.Interval <= TimeSpan.Zero) continue;
-                    if (interval.RunOnVaultStartup)
+                    if (startup && interval.RunOnVaultStartup)
                         TaskManager.AddTask(PermanentVault, attribute.QueueId, attribute.TaskType, new TaskDirective());
                     timers.Add(new Timer(_ => TaskManager.AddTask(PermanentVault, attribute.QueueId, attribute.TaskType, new TaskDirective()),
                         null, interval.Interval, interval.Interval));
