@@ -20,7 +20,7 @@ namespace MFiles.VAF.Configuration.Logging
         High
     }
 
-    /// <summary>A named switch that a filter may honour; flags are defined once and found by their ID.</summary>
+    /// <summary>A named switch that a filter may honour; each ID is defined once, and a configuration names the flags that its filters support.</summary>
     public sealed class SensitivityFlag
     {
         private static readonly Dictionary<string, SensitivityFlag> Defined = new Dictionary<string, SensitivityFlag>(StringComparer.OrdinalIgnoreCase);
@@ -44,12 +44,6 @@ namespace MFiles.VAF.Configuration.Logging
                     Defined[id] = flag = new SensitivityFlag(id, name, description);
                 return flag;
             }
-        }
-
-        public static SensitivityFlag Find(string id)
-        {
-            lock (Defined)
-                return Defined.TryGetValue(id ?? string.Empty, out var flag) ? flag : null;
         }
 
         public override string ToString() => Id;
@@ -243,8 +237,9 @@ namespace MFiles.VAF.Extensions.Logging
         public string Format(LogMessage message)
         {
             var level = Configuration?.SensitivityLevel ?? LogSensitivity.Low;
-            var flags = (Configuration?.SensitivityFlags ?? Enumerable.Empty<string>()).Select(SensitivityFlag.Find).Where(f => f != null).ToList();
             var active = filters ??= GetDefaultSensitivityFilters();
+            var names = new HashSet<string>(Configuration?.SensitivityFlags ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            var flags = active.SelectMany(f => f.GetSupportedCustomFlags()).Where(f => f != null && names.Contains(f.Id)).Distinct().ToList();
             return message.Render((value, type, format) =>
             {
                 var filter = active.FirstOrDefault(f => f.ValueType.IsAssignableFrom(value?.GetType() ?? type));

@@ -1,5 +1,8 @@
 // Jobs 2, 3 and 16: the dashboard, saving a configuration and log masking, through the host.
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using GraphConnector.Models;
 using MFiles.VAF.AppTasks;
 using Newtonsoft.Json.Linq;
@@ -132,6 +135,42 @@ namespace GraphConnector.Tests.Jobs
             Assert.Contains("Added as member ExternalGroup 101", log);
             if (shownId != JobHost.Bob) Assert.DoesNotContain(JobHost.Bob, log);
             Assert.DoesNotContain("Added as member", h.Log("default"));
+        }
+
+        /// <summary>Job 16 in a new process: the application and its libraries loaded afresh, so that no flag has been
+        /// touched before. The first masked identity of the run honours the configured flag too.</summary>
+        [Fact]
+        public void Log_masks_the_first_identity_of_a_new_process()
+        {
+            var fresh = new FreshLoad().LoadFromAssemblyPath(typeof(ConfigurationTests).Assembly.Location)
+                .GetType(typeof(ConfigurationTests).FullName).GetMethod(nameof(FirstRunLog), BindingFlags.NonPublic | BindingFlags.Static);
+
+            var log = (string)fresh.Invoke(null, null);
+
+            Assert.Contains("Added as member User ********-****-****-****-************", log);
+            Assert.DoesNotMatch("Added as member User [0-9a-f]{8}-", log);
+        }
+
+        private static string FirstRunLog()
+        {
+            using var graph = new GraphFixture();
+            using var h = new JobHost(graph, c =>
+            {
+                c["LoggingConfiguration"]["SensitivityLevel"] = "Medium";
+                c["LoggingConfiguration"]["SensitivityFlags"] = new JArray("HIDE_USER_ENTRA_IDS");
+            });
+            h.Run("Create0");
+            return h.Log(JobHost.Id);
+        }
+
+        /// <summary>Loads the assemblies of the test's folder anew, except the test framework's.</summary>
+        private sealed class FreshLoad : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name)
+            {
+                var path = Path.Combine(System.AppContext.BaseDirectory, name.Name + ".dll");
+                return File.Exists(path) && !name.Name.StartsWith("xunit") ? LoadFromAssemblyPath(path) : null;
+            }
         }
     }
 }
