@@ -208,6 +208,7 @@ namespace MFiles.VAF.Extensions.Logging
     public class ExtensionsNLogLogManager
     {
         private List<ILogSensitivityFilter> filters;
+        private List<SensitivityFlag> flags = new List<SensitivityFlag>();
 
         public ILoggingConfiguration Configuration { get; private set; }
 
@@ -218,6 +219,10 @@ namespace MFiles.VAF.Extensions.Logging
         {
             Configuration = configuration;
             filters = GetDefaultSensitivityFilters();
+            // The configured names are matched against the flags that the filters support, so a flag counts
+            // from the first message on, whether or not anything has touched it yet.
+            var names = new HashSet<string>(configuration?.SensitivityFlags ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            flags = filters.SelectMany(f => f.GetSupportedCustomFlags()).Where(f => f != null && names.Contains(f.Id)).Distinct().ToList();
             if (configuration?.Enabled != true || string.IsNullOrWhiteSpace(configuration.LogFile))
             {
                 global::NLog.LogManager.Configuration = null;
@@ -238,8 +243,6 @@ namespace MFiles.VAF.Extensions.Logging
         {
             var level = Configuration?.SensitivityLevel ?? LogSensitivity.Low;
             var active = filters ??= GetDefaultSensitivityFilters();
-            var names = new HashSet<string>(Configuration?.SensitivityFlags ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-            var flags = active.SelectMany(f => f.GetSupportedCustomFlags()).Where(f => f != null && names.Contains(f.Id)).Distinct().ToList();
             return message.Render((value, type, format) =>
             {
                 var filter = active.FirstOrDefault(f => f.ValueType.IsAssignableFrom(value?.GetType() ?? type));
