@@ -236,12 +236,12 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
     public static new AppConfiguration? ApplicationConfiguration { get; private set; }
     protected override void OnConfigurationUpdated(AppConfiguration? oldConfiguration, bool isValid, bool updateExternals)
     {
-        // The base call applies the new configuration first. The checks below compare it against
-        // oldConfiguration and throw to reject an invalid change.
-        base.OnConfigurationUpdated(oldConfiguration, isValid, updateExternals);
-        
+        // The checks compare the new configuration against oldConfiguration and throw to reject an
+        // invalid change, before the base call applies it.
         OnConnectionDetailsChanged(oldConfiguration);
         OnSchemaChanged(oldConfiguration);
+
+        base.OnConfigurationUpdated(oldConfiguration, isValid, updateExternals);
 
         // The static copy follows only a configuration that passed the checks above, so services
         // never read a rejected one.

@@ -176,10 +176,10 @@ namespace GraphConnector.Configuration
             for (var i = 0; i < MaxNoConnections; i++)
             {
                 ok &= this.ValidateConfiguredConnection(i, vault, out var connErrors);
-                // Errors are labelled with the zero-based index, so "Connection (0)" refers to the
-                // editor's "Connection to Microsoft Graph (1)".
+                // Errors are labelled with the editor's one-based number, so "Connection (1)" refers
+                // to the editor's "Connection to Microsoft Graph (1)".
                 errors.AddRange(connErrors
-                    ?.Select(e => $"Error in Connection ({i}): {e}")
+                    ?.Select(e => $"Error in Connection ({i + 1}): {e}")
                     ?.ToList() ?? new List<string>());
             }
 

@@ -145,10 +145,9 @@ namespace GraphConnector.Configuration
                 hashCode = (hashCode * 397) ^ IsRetrievable.GetHashCode();
                 hashCode = (hashCode * 397) ^ IsQueryable.GetHashCode();
                 hashCode = (hashCode * 397) ^ IsRefinable.GetHashCode();
-                // Labels are hashed by list reference, while Equals compares their contents. Two
-                // equal objects with different list instances can therefore get different hash
-                // codes.
-                hashCode = (hashCode * 397) ^ (Labels != null ? Labels.GetHashCode() : 0);
+                // Labels are hashed as the set that Equals compares, so order, duplicates and nulls
+                // don't change the hash, and a null list hashes as an empty one.
+                hashCode = (hashCode * 397) ^ (Labels?.Where(l => l.HasValue).Select(l => (int)l.Value).Distinct().Aggregate(0, (h, l) => h ^ l.GetHashCode()) ?? 0);
                 return hashCode;
             }
         }

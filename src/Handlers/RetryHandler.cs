@@ -89,12 +89,14 @@ namespace GraphConnector.Handlers
                 {
                     var message = $"Failed calling <{errorMessage}> for status code <{statusCode}> after {numberOfRetries} attempts. Response code <{statusCode}>.";
                     this._logger.Error(message);
+                    response.Dispose();
                     throw new HttpRequestException(message);
                 }
 
                 // The retry number starts at 1 for the first delay, so backoff never uses 2^0.
                 numberOfRetries++;
                 var delayInMilliseconds = this.GetDelay(numberOfRetries, response);
+                response.Dispose();
                 // Cancellation during the wait throws TaskCanceledException instead of returning
                 // the last response.
                 await Task.Delay(delayInMilliseconds, cancellationToken);

@@ -78,9 +78,9 @@ namespace GraphConnector.Handlers
                 if (DateTime.TryParse(delayValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var delayUntil))
                 {
                     var delaySpan = delayUntil - DateTime.UtcNow;
-                    // Abs turns a date already in the past into a positive wait of the same size
-                    // instead of a negative delay, which Task.Delay would reject.
-                    return Math.Abs((int)delaySpan.TotalMilliseconds);
+                    // A date already in the past gives no wait instead of a negative delay, which
+                    // Task.Delay would reject.
+                    return Math.Max(0, (int)delaySpan.TotalMilliseconds);
                 }
             }
 

@@ -64,7 +64,7 @@ namespace GraphConnector.Services
             pipelineHandlers.Add(serviceUnavailableHandler);
 
             // Add debug handlers if needed for dev
-            if (currentConfig.ApplicationSettings.UseDebugHandlers)
+            if (applicationSettings.UseDebugHandlers)
             {
                 pipelineHandlers.Add(new DebugRequestHandler());
                 pipelineHandlers.Add(new DebugResponseHandler());

@@ -59,10 +59,10 @@ public class ActivityConvertService : IActivityConvertService
 
             var (userLastModifiedId, userLastModifiedEmail) = GetLatestModifiedUserId(version);
 
-            // An unmatched modifier also stops the walk, so older versions after it are never
-            // reported, even if they are newer than modifiedSince.
-            if (string.IsNullOrEmpty(userLastModifiedId)) break;
-            if (string.IsNullOrEmpty(userLastModifiedEmail)) break;
+            // A version whose modifier is unmatched gives no activities, and the walk goes on to the
+            // older versions.
+            if (string.IsNullOrEmpty(userLastModifiedId)) continue;
+            if (string.IsNullOrEmpty(userLastModifiedEmail)) continue;
 
             activities.AddRange(AddExternalActivities(version, lastModifiedTimestamp, userLastModifiedId, userLastModifiedEmail));
         }

@@ -78,6 +78,10 @@ namespace GraphConnector.Services.Sync
                 }
 
                 var window = _upsertWindows[connectionId];
+                // A pending delete of the same item would be sent after this upsert if its window
+                // closes later, so the upsert replaces it.
+                if (_deleteWindows.TryGetValue(connectionId, out var deletes))
+                    deletes.Items.RemoveAll(id => id == item.Id);
                 window.Items.Add(item);
                 // When the count is 1, this is the first item of a new window, which decides
                 // whether to arm the timer.
@@ -131,6 +135,10 @@ namespace GraphConnector.Services.Sync
                 }
 
                 var window = _deleteWindows[connectionId];
+                // A pending upsert of the same item would recreate it if its window closes after
+                // this one, so the delete replaces it.
+                if (_upsertWindows.TryGetValue(connectionId, out var upserts))
+                    upserts.Items.RemoveAll(i => i.Id == itemId);
                 // The same ID queued twice in one window is kept twice. Duplicate IDs are not
                 // removed before sending.
                 window.Items.Add(itemId);

@@ -458,7 +458,7 @@ namespace GraphConnector.Services.Sync
                     vault,
                     loggingContext,
                     modifiedAfter: onlyUpdateMatchingObjects ? modifiedAfter : null,
-                    batchSize: batchSize) || success;
+                    batchSize: batchSize) && success;
                 loggingContext?.Info("Synced vault items that are not deleted");
 
                 return success;
@@ -672,11 +672,23 @@ namespace GraphConnector.Services.Sync
                     // count.
                     if (ObjectMatchesConnectionConditions(connectionSettings.Id, obj))
                     {
-                        var item = _itemConvertService?.ConvertObjectToExternalItem(
-                            obj,
-                            connectionSettings.Id,
-                            schema,
-                            overrideMFilesAdminReadOption: false);
+                        ExternalItem item;
+                        try
+                        {
+                            item = _itemConvertService?.ConvertObjectToExternalItem(
+                                obj,
+                                connectionSettings.Id,
+                                schema,
+                                overrideMFilesAdminReadOption: false);
+                        }
+                        catch (Exception e)
+                        {
+                            // A failed conversion fails the sync but not the search, so the other
+                            // objects and the pending batch are still sent.
+                            parentLoggingContext?.Error(e, $"Sync failed for object {obj.Type}-{obj.ID}.");
+                            success = false;
+                            return;
+                        }
 
                         // Don't bother uploading an ExternalItem if it has no Acl - items must have ACLs
                         if (item?.Acl == null || !item.Acl.Any())

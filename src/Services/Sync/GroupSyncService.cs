@@ -530,10 +530,10 @@ namespace GraphConnector.Services.Sync
 		/// <returns>User group</returns>
 		public static IEnumerable<MFilesIdentity> GetMFilesAdminUserGroup(Vault vault)
 		{
-			// The role is compared with equality, so an account whose roles hold full control plus
-			// other flags doesn't match. A null account list gives an empty ID list.
+			// The full-control flag counts whatever other roles the account holds. A null account list
+			// gives an empty ID list.
 			var vaultAdminUsers = vault?.TryGetUserAccounts()
-				?.Where(t => ((IUserAccount)t).VaultRoles == MFilesAPI.MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl)
+				?.Where(t => ((IUserAccount)t).VaultRoles.HasFlag(MFilesAPI.MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl))
 				.Select(t => (int?)((IUserAccount)t).ID).ToList() ?? new List<int?>();
 
 			return vault.GetGraphGroupMembersIdentities(vaultAdminUsers)?.ToList() ?? Enumerable.Empty<MFilesIdentity>();

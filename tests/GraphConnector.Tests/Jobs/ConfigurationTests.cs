@@ -61,7 +61,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Contains("Connection configuration contains the following errors:", html);
             Assert.Contains("<li>Please configure at least one search condition for Vault documents.</li>", html);
             Assert.Equal(2, errors.Count);
-            Assert.All(errors, e => Assert.Contains("Error in Connection (0): ", e));
+            Assert.All(errors, e => Assert.Contains("Error in Connection (1): ", e));
             Assert.Contains(errors, e => e.Contains("The ID of Vault documents is not correctly configured."));
             Assert.Contains(errors, e => e.Contains("Please configure at least one search condition for Vault documents."));
         }
@@ -84,7 +84,7 @@ namespace GraphConnector.Tests.Jobs
             h.State = ConnectionState.ConnectionCreated;
             foreach (var (member, value) in new (string, JToken)[] { ("Name", "Renamed"), ("Description", "Other"), ("ObjectType", 1) })
                 Assert.Equal(new[] { "Connection MFilesDocs already exists and cannot be changed!" }, h.Save(c => c["Connection1"][member] = value));
-            Assert.Contains("Error in Connection (0): Please configure at least one search condition",
+            Assert.Contains("Error in Connection (1): Please configure at least one search condition",
                 Assert.Single(h.Save(c => c["Connection1"]["AdditionalSearchConditions"] = new JArray())));
             Assert.Empty(h.Save(c => c["Connection1"]["SimpleProperties"] = Properties(1020)));
 

@@ -100,6 +100,14 @@ namespace GraphConnector.Tests.Jobs
             Assert.Equal(new[] { $"{(syncAdmins ? "grant" : "deny")} user:{JobHost.Alice}", $"grant user:{JobHost.Bob}", $"grant user:{JobHost.Carol}" }, Acl(h, "0-1"));
             Assert.Equal(new[] { $"deny user:{JobHost.Carol}", $"grant user:{JobHost.Alice}", $"grant user:{JobHost.Bob}" }, Acl(h, "0-5"));
             Assert.NotNull(SharedSettingsHelper.Get<System.DateTime?>(h.Vault, "GraphConnector.VaultApplication", JobHost.Id + ".FullSyncTimestampUtc"));
+
+            // A later sync reports the versions since the last one, also those older than a version whose modifier
+            // (dave) has no Graph user.
+            foreach (var modifiedBy in new[] { 2, 4 })
+                h.Vault.FindObject(0, 1).AddVersion(h.Vault, new Dictionary<int, object> { [0] = "Budget 2026", [1020] = "Alpha" },
+                    new Dictionary<string, string> { ["Budget 2026.txt"] = "Budget." }, System.DateTime.UtcNow, modifiedBy);
+            h.Run("SyncData0");
+            Assert.Contains(h.Connection.Items["0-1"].Body["activities"].AsArray(), a => (string)a["performedBy"]["id"] == JobHost.Bob);
         }
 
         /// <summary>Job 7: Sync ACLs updates the permissions of the matching items of every Active connection and

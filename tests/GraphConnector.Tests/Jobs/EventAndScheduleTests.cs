@@ -50,6 +50,17 @@ namespace GraphConnector.Tests.Jobs
             Assert.Equal(new[] { "0-6" }, h.ItemIds);
             Assert.Equal("Text of Minutes.txt", h.Connection.Items["0-6"].ContentValue);
             Assert.Contains("Upsert collection started (window: 1s) - First itemId 0-6", h.Log(JobHost.Id));
+
+            // A document checked in and deleted while an earlier delete window is open stays deleted.
+            h.Host.Delete(0, 6);
+            h.Host.RunTasks();
+            AddDocument(h.Vault, 8, "Alpha", "Agenda.txt");
+            h.Host.CheckIn(0, 8);
+            h.Host.RunTasks();
+            h.Host.Delete(0, 8);
+            h.Host.RunTasks();
+            h.Host.Wait(TimeSpan.FromSeconds(2.5));
+            Assert.Empty(h.ItemIds);
         }
 
         /// <summary>Job 12: a configured frequency (quick sync and the ACL sync nested in AclSync) queues its task when

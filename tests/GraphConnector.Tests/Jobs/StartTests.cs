@@ -2,6 +2,7 @@
 using System.IO;
 using System.Linq;
 using GraphConnector.Example;
+using MFilesAPI;
 using Xunit;
 
 namespace GraphConnector.Tests.Jobs
@@ -70,6 +71,11 @@ namespace GraphConnector.Tests.Jobs
             var dashboard = Html(output);
             Assert.Contains(">Active</div>", dashboard);
             Assert.Contains("<td>Connection Creation</td><td>GraphConnector.VaultApplication.OnDemandQueue</td><td>Complete (just now)</td><td>Connection creation completed successfully.</td>", dashboard);
+
+            // A full-control administrator who holds another role as well is still in the admin group.
+            using var other = new JobHost(graph, vault: v => v.UserAccounts.Single(u => u.ID == 1).VaultRoles |= MFUserAccountVaultRole.MFUserAccountVaultRoleVaultRestrictedAdmin);
+            other.Run("Create0");
+            Assert.Equal(new[] { JobHost.Alice }, other.Connection.Groups["0"].Members.Keys);
         }
     }
 }

@@ -53,6 +53,9 @@ namespace GraphConnector.Tests.Rules
             Assert.Equal(equal, b.Equals((object)a));
             Assert.Equal(equal, a == b);
             Assert.Equal(!equal, a != b);
+            // Equal properties hash alike, whatever their label lists (the identifier is shared, as it hashes by reference).
+            b.PropertyDef = a.PropertyDef;
+            if (equal) Assert.Equal(a.GetHashCode(), b.GetHashCode());
         }
 
         [Theory]
