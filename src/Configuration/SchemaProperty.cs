@@ -109,10 +109,12 @@ namespace GraphConnector.Configuration
         /// </summary>
         private static bool Equals(List<Label?> current, List<Label?> other)
         {
-            var currentSet = new HashSet<int>(current?.Where(l => l.HasValue).Select(l => (int)l.Value) ?? new List<int>());
-            var otherSet = new HashSet<int>(other?.Where(l => l.HasValue).Select(l => (int)l.Value) ?? new List<int>());
-            return currentSet.SetEquals(otherSet);
+            return LabelSet(current).SetEquals(LabelSet(other));
         }
+
+        /// <summary>The labels as the set of integers that equality and the hash code work on.</summary>
+        private static HashSet<int> LabelSet(List<Label?> labels) =>
+            new HashSet<int>(labels?.Where(l => l.HasValue).Select(l => (int)l.Value) ?? new List<int>());
 
         public override bool Equals(object obj)
         {
@@ -147,7 +149,7 @@ namespace GraphConnector.Configuration
                 hashCode = (hashCode * 397) ^ IsRefinable.GetHashCode();
                 // Labels are hashed as the set that Equals compares, so order, duplicates and nulls
                 // don't change the hash, and a null list hashes as an empty one.
-                hashCode = (hashCode * 397) ^ (Labels?.Where(l => l.HasValue).Select(l => (int)l.Value).Distinct().Aggregate(0, (h, l) => h ^ l.GetHashCode()) ?? 0);
+                hashCode = (hashCode * 397) ^ LabelSet(Labels).Aggregate(0, (h, l) => h ^ l);
                 return hashCode;
             }
         }
