@@ -59,7 +59,7 @@ namespace GraphConnector.Tests.Jobs
             h.Host.RunTasks();
             h.Host.Delete(0, 8);
             h.Host.RunTasks();
-            h.Host.Wait(TimeSpan.FromSeconds(2.5));
+            h.WaitFor(() => !h.ItemIds.Any());
             Assert.Empty(h.ItemIds);
         }
 
