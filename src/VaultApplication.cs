@@ -43,30 +43,28 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
 
     private const int ClockSkewSeconds = 60;
 
-    private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
     [TaskQueue(Behavior = MFTaskQueueProcessingBehavior.MFProcessingBehaviorConcurrent)]
-    private const string ScheduledQueueId = "GraphConnector.VaultApplication.ScheduledQueue";
+    private const string ScheduledQueueId = Constants.Queues.Scheduled;
     [TaskQueue(Behavior = MFTaskQueueProcessingBehavior.MFProcessingBehaviorConcurrent)]
-    private const string OnDemandQueueId = "GraphConnector.VaultApplication.OnDemandQueue";
+    private const string OnDemandQueueId = Constants.Queues.OnDemand;
     /// <summary>
     /// This queue runs up to 100 event tasks concurrently, so item upserts and deletes may complete
     /// in a different order than the events that caused them.
     /// </summary>
     [TaskQueue(Behavior = MFTaskQueueProcessingBehavior.MFProcessingBehaviorConcurrent, MaxConcurrency = 100)]
-    private const string EventsQueueId = "GraphConnector.VaultApplication.EventsQueue";
+    private const string EventsQueueId = Constants.Queues.Events;
 
-    private const string OnDemandCreateTaskType = "OnDemandCreate";
-    private const string OnDemandRegisterSchemaTaskType = "OnDemandRegisterSchema";
-    private const string OnDemandSyncDataTaskType = "OnDemandSyncData";
-    private const string OnDemandPurgeDataTaskType = "OnDemandPurgeData";
-    private const string OnDemandDestroyTaskType = "OnDemandDestroy";
-    private const string AclSyncTaskType = "AclSync";
-    private const string SyncItemTaskType = "SyncItem";
-    private const string DeleteItemTaskType = "DeleteItem";
-    private const string DeleteNonMatchingItemsTaskType = "DeleteNonMatchingAdditionalSearchItems";
-    private const string FullSyncAllTaskType = "FullSyncAll";
-    private const string QuickSyncAllTaskType = "QuickSyncAll";
+    private const string OnDemandCreateTaskType = Constants.TaskTypes.OnDemandCreate;
+    private const string OnDemandRegisterSchemaTaskType = Constants.TaskTypes.OnDemandRegisterSchema;
+    private const string OnDemandSyncDataTaskType = Constants.TaskTypes.OnDemandSyncData;
+    private const string OnDemandPurgeDataTaskType = Constants.TaskTypes.OnDemandPurgeData;
+    private const string OnDemandDestroyTaskType = Constants.TaskTypes.OnDemandDestroy;
+    private const string AclSyncTaskType = Constants.TaskTypes.AclSync;
+    private const string SyncItemTaskType = Constants.TaskTypes.SyncItem;
+    private const string DeleteItemTaskType = Constants.TaskTypes.DeleteItem;
+    private const string DeleteNonMatchingItemsTaskType = Constants.TaskTypes.DeleteNonMatchingAdditionalSearchItems;
+    private const string FullSyncAllTaskType = Constants.TaskTypes.FullSyncAll;
+    private const string QuickSyncAllTaskType = Constants.TaskTypes.QuickSyncAll;
 
     #region Dashboard on-demand action
 
@@ -92,7 +90,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
     {
         return new CustomDomainCommand
         {
-            ID = $"Create{index}",
+            ID = $"{Constants.Commands.Create}{index}",
             DisplayName = "Activate Connection",
             HelpText = "Creates the connection, registers its schema and performs initial user groups sync",
             ConfirmMessage = $"Are you sure you want to create & activate connection with configured schema?",
@@ -118,7 +116,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
     {
         return new CustomDomainCommand
         {
-            ID = $"RegisterSchema{index}",
+            ID = $"{Constants.Commands.RegisterSchema}{index}",
             DisplayName = "Register Schema",
             HelpText = "Registers schema for this connection",
             ConfirmMessage = $"Are you sure you want to register configured schema for the connection?",
@@ -140,7 +138,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
     {
         return new CustomDomainCommand
         {
-            ID = $"SyncData{index}",
+            ID = $"{Constants.Commands.SyncData}{index}",
             DisplayName = "Sync Data",
             HelpText = "Syncs data for connection",
             ConfirmMessage = $"Are you sure you want to sync all data for this connection? On large vaults this can take a long time.",
@@ -163,7 +161,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
     {
         return new CustomDomainCommand
         {
-            ID = $"SyncAcls{index}",
+            ID = $"{Constants.Commands.SyncAcls}{index}",
             DisplayName = "Sync ACLs",
             HelpText = "Syncs access control lists for connection",
             ConfirmMessage = $"Are you sure you want to sync all ACLs for this connection?",
@@ -185,7 +183,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
     {
         return new CustomDomainCommand
         {
-            ID = $"PurgeData{index}",
+            ID = $"{Constants.Commands.PurgeData}{index}",
             DisplayName = "Purge Data",
             HelpText = "Purges data from connection",
             ConfirmMessage = $"Are you sure you want to purge data from this connection?",
@@ -208,7 +206,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
     {
         return new CustomDomainCommand
         {
-            ID = $"Delete{index}",
+            ID = $"{Constants.Commands.Delete}{index}",
             DisplayName = "Delete All",
             HelpText = "Deletes the connection, schema and all its data and user groups",
             ConfirmMessage = $"Are you sure you want to delete the connection, schema, all its data and user groups?",
@@ -1107,7 +1105,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
         {
             // Each fallback drops the newest protocol when the runtime rejects it with
             // NotSupportedException. The last one, plain Tls, has no further fallback.
-            ServicePointManager.SecurityProtocol = Tls13 |
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 |
                                                    SecurityProtocolType.Tls12 |
                                                    SecurityProtocolType.Tls11 |
                                                    SecurityProtocolType.Tls;

@@ -62,20 +62,20 @@ namespace GraphConnector.Configuration
         /// <summary> Quick synchronization frequency between M-Files and Microsoft Graph. </summary>
         [Security(ViewBy = SecurityAttribute.UserLevel.Administrators, ChangeBy = SecurityAttribute.UserLevel.Administrators)]
         [DataMember(Order = 10, Name = "QuickSync")]
-        [RecurringOperationConfiguration("GraphConnector.VaultApplication.ScheduledQueue", "QuickSyncAll", Label = "Quick Content Synchronization", IsRequired = false, Hidden = true, HelpText = "Specifies interval or schedule of how often a quick content synchronization is done between M-Files and Microsoft Graph. The quick content synchronization synchronizes all content that has been added after the last quick content synchronization.")]
+        [RecurringOperationConfiguration(Constants.Queues.Scheduled, Constants.TaskTypes.QuickSyncAll, Label = "Quick Content Synchronization", IsRequired = false, Hidden = true, HelpText = "Specifies interval or schedule of how often a quick content synchronization is done between M-Files and Microsoft Graph. The quick content synchronization synchronizes all content that has been added after the last quick content synchronization.")]
         public Frequency QuickSyncFrequency { get; set; }
 
         /// <summary> Full synchronization frequency between M-Files and Microsoft Graph. </summary>
         [Security(ViewBy = SecurityAttribute.UserLevel.Administrators, ChangeBy = SecurityAttribute.UserLevel.Administrators)]
         [DataMember(Order = 11, Name = "FullSync")]
-        [RecurringOperationConfiguration("GraphConnector.VaultApplication.ScheduledQueue", "FullSyncAll", Label = "Full Content Synchronization", IsRequired = false, Hidden = true, HelpText = "Specifies interval or schedule of how often all content is synchronized between M-Files and Microsoft Graph.  This should not be enabled for large vaults as it needs to check every document.")]
+        [RecurringOperationConfiguration(Constants.Queues.Scheduled, Constants.TaskTypes.FullSyncAll, Label = "Full Content Synchronization", IsRequired = false, Hidden = true, HelpText = "Specifies interval or schedule of how often all content is synchronized between M-Files and Microsoft Graph.  This should not be enabled for large vaults as it needs to check every document.")]
         public Frequency FullSyncFrequency { get; set; }
 
         /// <summary>
         /// Ingested items count refresh frequency.
         /// </summary>
         [DataMember(Order = 12, Name = "IngestedItemsCountRefresh")]
-        [RecurringOperationConfiguration("GraphConnector.VaultApplication.ScheduledQueue", "RefreshIngestedItemsCount", Label = "Ingested items count refresh", IsRequired = false, HelpText = "Ingested items count refresh frequency.", Hidden = true)]
+        [RecurringOperationConfiguration(Constants.Queues.Scheduled, Constants.TaskTypes.RefreshIngestedItemsCount, Label = "Ingested items count refresh", IsRequired = false, HelpText = "Ingested items count refresh frequency.", Hidden = true)]
         public Frequency IngestedItemsCountRefresh { get; set; } = 
             new Frequency { Interval = new TimeSpanEx(TimeSpan.FromMinutes(5), false) };
 

@@ -253,7 +253,7 @@ namespace GraphConnector.Dashboard
                     Title = "Activate Connection",
                     ToolTip = "Creates the connection and registers schema",
                     Icon = "Resources/Images/Completed.png",
-                    DomainCommandID = $"Create{connectionIdx}",
+                    DomainCommandID = $"{Constants.Commands.Create}{connectionIdx}",
                     CommandWithIconStyle = DashboardCommandWithIconStyle.BackgroundImage,
                 };
 
@@ -263,7 +263,7 @@ namespace GraphConnector.Dashboard
                     Title = "Register Schema",
                     ToolTip = "Registers schema for this connection",
                     Icon = "Resources/Images/property.png",
-                    DomainCommandID = $"RegisterSchema{connectionIdx}",
+                    DomainCommandID = $"{Constants.Commands.RegisterSchema}{connectionIdx}",
                     CommandWithIconStyle = DashboardCommandWithIconStyle.BackgroundImage,
                 };
 
@@ -273,7 +273,7 @@ namespace GraphConnector.Dashboard
                     Title = "Sync ACLs",
                     ToolTip = "Syncs access control lists for connection",
                     Icon = "Resources/Images/key.png",
-                    DomainCommandID = $"SyncAcls{connectionIdx}",
+                    DomainCommandID = $"{Constants.Commands.SyncAcls}{connectionIdx}",
                     CommandWithIconStyle = DashboardCommandWithIconStyle.BackgroundImage,
                 };
 
@@ -285,7 +285,7 @@ namespace GraphConnector.Dashboard
                     Title = "Sync Data",
                     ToolTip = "Syncs data for connection",
                     Icon = "Resources/Images/Attention.png",
-                    DomainCommandID = $"SyncData{connectionIdx}",
+                    DomainCommandID = $"{Constants.Commands.SyncData}{connectionIdx}",
                     CommandWithIconStyle = DashboardCommandWithIconStyle.BackgroundImage,
                 };
 
@@ -295,7 +295,7 @@ namespace GraphConnector.Dashboard
                     Title = "Purge Data",
                     ToolTip = "Purges data from connection",
                     Icon = "Resources/Images/trashbin.png",
-                    DomainCommandID = $"PurgeData{connectionIdx}",
+                    DomainCommandID = $"{Constants.Commands.PurgeData}{connectionIdx}",
                     CommandWithIconStyle = DashboardCommandWithIconStyle.BackgroundImage,
                 };
 
@@ -305,7 +305,7 @@ namespace GraphConnector.Dashboard
                     Title = "Delete All",
                     ToolTip = "Deletes the connection, schema, and all its contents",
                     Icon = "Resources/Images/conflicts.png",
-                    DomainCommandID = $"Delete{connectionIdx}",
+                    DomainCommandID = $"{Constants.Commands.Delete}{connectionIdx}",
                     CommandWithIconStyle = DashboardCommandWithIconStyle.BackgroundImage,
                 };
         }

@@ -46,9 +46,7 @@ namespace GraphConnector.Handlers
         /// <returns>HTTP response.</returns>
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            // 429 is cast from its number because it has no named value in the HttpStatusCode enum
-            // on this framework.
-            return await this.SendWithRetriesAsync(() => base.SendAsync(request, cancellationToken), cancellationToken, (HttpStatusCode)429, "Request was throttled.");
+            return await this.SendWithRetriesAsync(() => base.SendAsync(request, cancellationToken), cancellationToken, HttpStatusCode.TooManyRequests, "Request was throttled.");
         }
 
         /// <summary>

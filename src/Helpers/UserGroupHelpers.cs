@@ -48,9 +48,9 @@ namespace GraphConnector.Helpers
             // The admin group always uses ID "0", so no vault group should be mapped to that ID.
             return new ExternalGroup()
             {
-                Id = "0",
-                DisplayName = "MFilesAdminGroup",
-                Description = "M-Files Admin Group"
+                Id = Constants.AdminAcl.Id,
+                DisplayName = Constants.AdminAcl.DisplayName,
+                Description = Constants.AdminAcl.Description
             };
         }
 

@@ -47,7 +47,7 @@ namespace GraphConnector.Services
 
             SetSharedSetting(
                 vault,
-                connection.Id + ".IngestedItemsCount",
+                connection.Id + "." + Constants.SharedSettings.IngestedItemsCount,
                 connection.AdditionalData.TryGetValue("ingestedItemsCount", out var ingestedItemsCount) &&
                 long.TryParse(ingestedItemsCount?.ToString(), out var databaseItemsCountLong) ?
                     databaseItemsCountLong : (long?)null);
@@ -57,28 +57,28 @@ namespace GraphConnector.Services
         {
             // Failure to read the connection is recorded as ErrorInCreation so creation is
             // permitted again.
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInCreation);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.ErrorInCreation);
         }
 
         public void SetStateOnCreateRequestStart(string connectionId, Vault vault)
         {
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.CreatingConnection);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.CreatingConnection);
         }
 
         public void SetStateOnConnectionCreateRequestError(string connectionId, Vault vault)
         {
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInCreation);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.ErrorInCreation);
         }
 
         public void SetStateOnCreateRequestSuccess(string connectionId, Vault vault)
         {
             // Create request is asynchronous and we don't know when the creation started and ended exactly.
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ConnectionCreated);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.ConnectionCreated);
         }
 
         public void SetStateOnSchemaRegistrationRequest(string connectionId, Vault vault)
         {
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.RegisteringSchema);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.RegisteringSchema);
         }
 
         /// <summary>
@@ -87,41 +87,41 @@ namespace GraphConnector.Services
         /// </summary>
         public void SetStateOnSchemaRegistrationRequestStart(string connectionId, string operationId, Vault vault)
         {
-            SetSharedSetting(vault, connectionId + ".SchemaRegistrationOperation", operationId);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.SchemaRegistrationOperation, operationId);
         }
 
         public void SetStateOnSchemaRegistrationSuccess(string connectionId, Vault vault)
         {
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.Active);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.Active);
         }
 
         public void SetStateOnSchemaRegistrationFailure(string connectionId, Vault vault)
         {
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInSchemaRegistration);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.ErrorInSchemaRegistration);
             // The failed operation is forgotten, so the next registration sends the schema anew
             // instead of resuming it.
-            SetSharedSetting(vault, connectionId + ".SchemaRegistrationOperation", null);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.SchemaRegistrationOperation, null);
         }
 
         public void SetStateOnConnectionDeleteRequestSuccess(string connectionId, Vault vault)
         {
             // Deletion request is asynchronous and we don't know when the deletion started and ended exactly.
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.Deleted);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.Deleted);
         }
 
         public void SetStateOnConnectionDeleteRequestError(string connectionId, Vault vault)
         {
-            SetSharedSetting(vault, connectionId + ".ConnectionState", ConnectionState.ErrorInDeletion);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.ConnectionState, ConnectionState.ErrorInDeletion);
         }
 
         public void SetStateAfterFullSync(string connectionId, Vault vault, DateTime timestamp)
         {
-            SetSharedSetting(vault, connectionId + ".FullSyncTimestampUtc", timestamp);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.FullSyncTimestampUtc, timestamp);
         }
 
         public void SetStateAfterQuickSync(string connectionId, Vault vault, DateTime timestamp)
         {
-            SetSharedSetting(vault, connectionId + ".QuickSyncTimestampUtc", timestamp);
+            SetSharedSetting(vault, connectionId + "." + Constants.SharedSettings.QuickSyncTimestampUtc, timestamp);
         }
 
         /// <summary>
@@ -144,12 +144,12 @@ namespace GraphConnector.Services
         /// </summary>
         public ConnectionState GetConnectionState(string connectionId, Vault vault)
         {
-            return SharedSettingsHelper.Get<ConnectionState>(vault, "GraphConnector.VaultApplication", connectionId + ".ConnectionState");
+            return SharedSettingsHelper.Get<ConnectionState>(vault, Constants.Namespaces.Default, connectionId + "." + Constants.SharedSettings.ConnectionState);
         }
 
         public string GetSchemaRegistrationOperationId(string connectionId, Vault vault)
         {
-            return SharedSettingsHelper.Get<string>(vault, "GraphConnector.VaultApplication", connectionId + ".SchemaRegistrationOperation");
+            return SharedSettingsHelper.Get<string>(vault, Constants.Namespaces.Default, connectionId + "." + Constants.SharedSettings.SchemaRegistrationOperation);
         }
 
         /// <summary>
@@ -157,17 +157,17 @@ namespace GraphConnector.Services
         /// </summary>
         private static long? GetConnectionIngestedItemsCount(string connectionId, Vault vault)
         {
-            return SharedSettingsHelper.Get<long?>(vault, "GraphConnector.VaultApplication", connectionId + ".IngestedItemsCount");
+            return SharedSettingsHelper.Get<long?>(vault, Constants.Namespaces.Default, connectionId + "." + Constants.SharedSettings.IngestedItemsCount);
         }
 
         public DateTime? GetLastFullSyncTimestamp(string connectionId, Vault vault)
         {
-            return SharedSettingsHelper.Get<DateTime?>(vault, "GraphConnector.VaultApplication", connectionId + ".FullSyncTimestampUtc");
+            return SharedSettingsHelper.Get<DateTime?>(vault, Constants.Namespaces.Default, connectionId + "." + Constants.SharedSettings.FullSyncTimestampUtc);
         }
 
         public DateTime? GetLastQuickSyncTimestamp(string connectionId, Vault vault)
         {
-            return SharedSettingsHelper.Get<DateTime?>(vault, "GraphConnector.VaultApplication", connectionId + ".QuickSyncTimestampUtc");
+            return SharedSettingsHelper.Get<DateTime?>(vault, Constants.Namespaces.Default, connectionId + "." + Constants.SharedSettings.QuickSyncTimestampUtc);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace GraphConnector.Services
         /// </summary>
         private void SetSharedSetting(Vault vault, string key, object value)
         {
-            SharedSettingsHelper.Set<object>(vault, "GraphConnector.VaultApplication", key, value);
+            SharedSettingsHelper.Set<object>(vault, Constants.Namespaces.Default, key, value);
             // Logger may be null when the test constructor is given null, hence the
             // null-conditional call.
             logger?.Debug($"Set shared setting {key} to: {value}");

@@ -162,7 +162,7 @@ namespace GraphConnector.Services.Convert
         /// Returns the ACLs collected so far even if a later step throws, so a failure midway can
         /// give a partial list rather than an empty one.
         /// </summary>
-        private IEnumerable<Acl> GetAcls(ObjVerEx obj, string clientId, int effectivePermissionDelayInMs = 500, bool grantMfAdminReadRights = true)
+        private IEnumerable<Acl> GetAcls(ObjVerEx obj, string clientId, int effectivePermissionDelayInMs = Constants.AclLimitations.DefaultEffectivePermissionsMethodDelay, bool grantMfAdminReadRights = true)
         {
             Dictionary<int, Acl> aclsToGrant = new Dictionary<int, Acl>();
             try
