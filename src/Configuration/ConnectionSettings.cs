@@ -263,7 +263,7 @@ namespace GraphConnector.Configuration
                     return;
 
                 var propertyNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                var labeledTitle = 0;
+                var titleLabelCount = 0;
                 var anySearchable = false;
 
                 foreach (var property in schemaProperties)
@@ -275,10 +275,10 @@ namespace GraphConnector.Configuration
                     if (!ValidatePropertyDefinition(vault, property, propertyNames, errors))
                         continue;
 
-                    ValidatePropertyContent(vault, property, errors, ref anySearchable, ref labeledTitle);
+                    ValidatePropertyContent(vault, property, errors, ref anySearchable, ref titleLabelCount);
                 }
 
-                ValidateSearchabilityAndLabels(anySearchable, labeledTitle, errors);
+                ValidateSearchabilityAndLabels(anySearchable, titleLabelCount, errors);
             }
             catch (Exception ex)
             {
@@ -322,7 +322,7 @@ namespace GraphConnector.Configuration
         /// Records per-property errors and counts searchable flags and Title labels across the
         /// whole schema.
         /// </summary>
-        private void ValidatePropertyContent(MFilesAPI.Vault vault, SchemaProperty property, List<string> errors, ref bool anySearchable, ref int labeledTitle)
+        private void ValidatePropertyContent(MFilesAPI.Vault vault, SchemaProperty property, List<string> errors, ref bool anySearchable, ref int titleLabelCount)
         {
             if (!property.IsValid(vault, this.Name, out var propertyErrors))
                 errors.AddRange(propertyErrors ?? new List<string>());
@@ -332,22 +332,22 @@ namespace GraphConnector.Configuration
 
             // Several Title labels on one property count once, because Exists is a yes-or-no test.
             if (property.Labels?.Exists(l => l == Label.Title) ?? false)
-                labeledTitle++;
+                titleLabelCount++;
         }
 
         /// <summary>
         /// The schema needs at least one searchable property and exactly one property labelled
         /// Title.
         /// </summary>
-        private void ValidateSearchabilityAndLabels(bool anySearchable, int labeledTitle, List<string> errors)
+        private void ValidateSearchabilityAndLabels(bool anySearchable, int titleLabelCount, List<string> errors)
         {
             if (!anySearchable)
                 errors.Add("You must set at least one property as searchable.");
 
-            if (labeledTitle == 0)
+            if (titleLabelCount == 0)
                 errors.Add("You must set the semantic label 'Title' for a property.");
 
-            if (labeledTitle > 1)
+            if (titleLabelCount > 1)
                 errors.Add("You can set the semantic label 'Title' for one property only.");
         }
     }

@@ -41,7 +41,7 @@ namespace GraphConnector.Dashboard
                 {
                     // Items may be null on the list, so nothing is added in that case and the
                     // panel ends up with an empty list instead of failing.
-                    list.Items?.Add(DashboardListItemEx(graphApiBetaVersion, connection, i));
+                    list.Items?.Add(CreateConnectionListItem(graphApiBetaVersion, connection, i));
                 }
             }
 
@@ -68,7 +68,7 @@ namespace GraphConnector.Dashboard
         /// <summary>
         /// Creates a rendered list item for a single given connection details
         /// </summary>
-        private static DashboardListItemEx DashboardListItemEx(bool graphApiBetaVersion, ConnectionDetails connection, int i)
+        private static DashboardListItemEx CreateConnectionListItem(bool graphApiBetaVersion, ConnectionDetails connection, int connectionIdx)
         {
             var item = new DashboardListItemEx
             {
@@ -77,7 +77,7 @@ namespace GraphConnector.Dashboard
             };
 
             // Add commands for active connection
-            item.Commands.AddRange(GetConnectionCommands(connection, i) ?? new List<DashboardDomainCommandEx>());
+            item.Commands.AddRange(GetConnectionCommands(connection, connectionIdx) ?? new List<DashboardDomainCommandEx>());
 
             // If some connections or configurations are invalid,
             // display error message with all the possible errors.

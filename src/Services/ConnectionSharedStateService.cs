@@ -49,8 +49,8 @@ namespace GraphConnector.Services
                 vault,
                 connection.Id + "." + Constants.SharedSettings.IngestedItemsCount,
                 connection.AdditionalData.TryGetValue("ingestedItemsCount", out var ingestedItemsCount) &&
-                long.TryParse(ingestedItemsCount?.ToString(), out var databaseItemsCountLong) ?
-                    databaseItemsCountLong : (long?)null);
+                long.TryParse(ingestedItemsCount?.ToString(), out var parsedIngestedItemsCount) ?
+                    parsedIngestedItemsCount : (long?)null);
         }
 
         public void SetStateOnConnectionRetrievalError(string connectionId, Vault vault)

@@ -97,7 +97,7 @@ namespace GraphConnector.Services
             {
                 return null;
             }
-            catch (ODataError exx) when (exx.Error?.Code == RequestResourceNotFoundErrorCode)
+            catch (ODataError ex) when (ex.Error?.Code == RequestResourceNotFoundErrorCode)
             {
                 return null;
             }
@@ -503,9 +503,9 @@ namespace GraphConnector.Services
             var batchRequestContent = new BatchRequestContentCollection(graphClient, maxBatchSize);
 
             // Go through each external item
-            foreach (var graphConnectionItem in itemIdsList)
+            foreach (var itemId in itemIdsList)
             {
-                var requestInformation = graphClient.External.Connections[connectionId].Items[graphConnectionItem].ToDeleteRequestInformation();
+                var requestInformation = graphClient.External.Connections[connectionId].Items[itemId].ToDeleteRequestInformation();
                 await batchRequestContent.AddBatchRequestStepAsync(requestInformation);
             }
 

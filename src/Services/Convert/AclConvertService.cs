@@ -36,7 +36,7 @@ public class AclConvertService : IAclConvertService
     /// </summary>
     public Acl ConvertMFilesAclToGraphAcl(int userId, bool hasReadPermission, Vault vault)
     {
-        var graphUserInfo = GetGraphUserId(userId, vault);
+        var graphUserInfo = GetGraphUserInfo(userId, vault);
         if (graphUserInfo == null ||
             string.IsNullOrEmpty(graphUserInfo.GraphUserId))
         {
@@ -63,7 +63,7 @@ public class AclConvertService : IAclConvertService
 
         foreach (var adminId in MfAdminCache)
         {
-            var graphUserInfo = GetGraphUserId(adminId, vault);
+            var graphUserInfo = GetGraphUserInfo(adminId, vault);
             if (graphUserInfo == null || string.IsNullOrEmpty(graphUserInfo.GraphUserId))
             {
                 // Skipping the user as they have no email address.
@@ -86,11 +86,11 @@ public class AclConvertService : IAclConvertService
     /// A cached null means the user has no email address, so the account lookup is not repeated. A
     /// Graph miss is cached as an entry with a null id.
     /// </summary>
-    private GraphUserInfo GetGraphUserId(int userId, Vault vault)
+    private GraphUserInfo GetGraphUserInfo(int userId, Vault vault)
     {
-        if (MFilesToGraphUserIds.TryGetValue(userId, out GraphUserInfo graphUserId))
+        if (MFilesToGraphUserIds.TryGetValue(userId, out GraphUserInfo graphUserInfo))
         {
-            return graphUserId;
+            return graphUserInfo;
         }
 
         var account = vault.TryGetLoginAccountOfUser(userId);
@@ -106,11 +106,11 @@ public class AclConvertService : IAclConvertService
         var graphUser = _graphService?.GetUserAsync(emailAddress)?.GetAwaiter().GetResult();
         var userAccount = vault.TryGetUserAccount(userId);
         // The admin flag is stored with the mapping, but only the id is used in this class.
-        graphUserId = new GraphUserInfo(graphUser?.Id, CanMfAdminReadAlways(userAccount));
+        graphUserInfo = new GraphUserInfo(graphUser?.Id, CanMfAdminReadAlways(userAccount));
 
-        MFilesToGraphUserIds[userId] = graphUserId;
+        MFilesToGraphUserIds[userId] = graphUserInfo;
 
-        return graphUserId;
+        return graphUserInfo;
     }
 
     private static void CacheMfAdmins(Vault vault)

@@ -74,7 +74,7 @@ namespace GraphConnector.Services.Convert
                 var lastQuickSyncTimestamp = _connectionSharedStateService.GetLastQuickSyncTimestamp(connectionId, obj.Vault);
                 var lastFullSyncTimestamp = _connectionSharedStateService.GetLastFullSyncTimestamp(connectionId, obj.Vault);
 
-                DateTimeHelpers.LatestSync(lastFullSyncTimestamp, lastQuickSyncTimestamp, out var latestSync, out var graphReset);
+                DateTimeHelpers.LatestSync(lastFullSyncTimestamp, lastQuickSyncTimestamp, out var latestSync, out _);
 
                 return latestSync.HasValue ? _activityService.ExtractActivitiesFromHistory(obj, latestSync.Value).ToList() : _activityService.ExtractActivitiesFromLatestVersion(obj).ToList();
             }

@@ -188,7 +188,7 @@ namespace GraphConnector.Services.Sync
 					// members are dropped; the later member pass fills it.
 					DeleteExternalGroup(connectionId, graphGroup, loggingContext);
 					// The existence check keeps a failed delete from causing a duplicate create.
-					CreateExternalGroupIfDosNotExist(connectionId, graphGroup, loggingContext);
+					CreateExternalGroupIfDoesNotExist(connectionId, graphGroup, loggingContext);
 
 					return true;
 				}
@@ -223,7 +223,7 @@ namespace GraphConnector.Services.Sync
 				try
 				{
 					DeleteExternalGroup(connectionId, externalAdminGroup, loggingContext);
-					CreateExternalGroupIfDosNotExist(connectionId, externalAdminGroup, loggingContext);
+					CreateExternalGroupIfDoesNotExist(connectionId, externalAdminGroup, loggingContext);
 
 					return true;
 				}
@@ -468,7 +468,7 @@ namespace GraphConnector.Services.Sync
 		/// <param name="connectionId">Connection</param>
 		/// <param name="graphGroup">Graph group</param>
 		/// <param name="parentLoggingContext">Parent logging context</param>
-		private void CreateExternalGroupIfDosNotExist(string connectionId, ExternalGroup graphGroup, MFiles.VAF.Configuration.Logging.ILoggingContext parentLoggingContext)
+		private void CreateExternalGroupIfDoesNotExist(string connectionId, ExternalGroup graphGroup, MFiles.VAF.Configuration.Logging.ILoggingContext parentLoggingContext)
 		{
 			if (connectionId == null)
 			{
