@@ -366,9 +366,9 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
 
             try
             {
-                var svc = (container?.Resolve<ISchemaService>()
-                           ?? throw new InvalidOperationException(
-                               $"Unable to resolve {typeof(ISchemaService)}"));
+                var svc = container?.Resolve<ISchemaService>()
+                          ?? throw new InvalidOperationException(
+                              $"Unable to resolve {typeof(ISchemaService)}");
 
                 var operationId = sharedStateService.GetSchemaRegistrationOperationId(connectionId, vault);
                 context?.Info($"Existing schema registration operation ID: {operationId ?? "(none)"}");
@@ -1536,8 +1536,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
             // the job is reported as failed after the stale items are already gone.
             if (sharedStateService.GetConnectionState(connectionId, job.Vault) != ConnectionState.Active)
             {
-                var message = "Skipping data sync for connection. Connection is not in active state.";
-                ReportFailure(job, message);
+                ReportFailure(job, "Skipping data sync for connection. Connection is not in active state.");
                 return;
             }
             

@@ -215,18 +215,16 @@ namespace GraphConnector.Configuration
             // false.
             if (string.IsNullOrWhiteSpace(this.Id) || !Regex.IsMatch(this.Id, IdRegExMask, RegexOptions.None, System.TimeSpan.FromSeconds(2)))
             {
-                string errorMessage = "The ID of " + this.Name + " is not correctly configured. For information on how " +
+                errors.Add("The ID of " + this.Name + " is not correctly configured. For information on how " +
                     "to configure the ID correctly, " +
-                    "see the Info tab of the ID setting.";
-                errors.Add(errorMessage);
+                    "see the Info tab of the ID setting.");
             }
 
             if (string.IsNullOrWhiteSpace(this.Name) || this.Name.Length > NameMaxLength)
             {
-                string errorMessage = "The name of " + this.Name + " is not correctly configured. For information on how " +
+                errors.Add("The name of " + this.Name + " is not correctly configured. For information on how " +
                      "to configure the name correctly, " +
-                     "see the Info tab of the Name setting.";
-                errors.Add(errorMessage);
+                     "see the Info tab of the Name setting.");
             }
 
             if (ObjectType == null || ObjectType.IsEmpty)

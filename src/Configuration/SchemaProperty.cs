@@ -66,17 +66,15 @@ namespace GraphConnector.Configuration
             {
                 if (IsSearchable && !CanSchemaPropertyBeSearchable(propertyDef))
                 {
-                    string invalidSearchabilityMessage = $"Please change the property {PropertyDef}. Only text and value list-based " +
-                        "properties can be searchable.";
-                    errors.Add(invalidSearchabilityMessage);
+                    errors.Add($"Please change the property {PropertyDef}. Only text and value list-based " +
+                        "properties can be searchable.");
                 }
             }
 
             if (IsRefinable && IsSearchable)
             {
-                string invalidRefiningMessage = $"Please change the property {PropertyDef}. A property can't be both " +
-                    "searchable and refinable.";
-                errors.Add(invalidRefiningMessage);
+                errors.Add($"Please change the property {PropertyDef}. A property can't be both " +
+                    "searchable and refinable.");
             }
             return !errors.Any();
         }

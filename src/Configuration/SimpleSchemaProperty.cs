@@ -44,9 +44,8 @@ namespace GraphConnector.Configuration
             if (propertyDef == null)
             {
                 // Not returning here keeps the error list as the single source of the result.
-                var error = $"Something went wrong with the property {PropertyDef} in {connectionName}. " +
-                             "Please destroy the connection and configure a new one.";
-                errors.Add(error);
+                errors.Add($"Something went wrong with the property {PropertyDef} in {connectionName}. " +
+                             "Please destroy the connection and configure a new one.");
             }
 
             return !errors.Any();

@@ -192,20 +192,19 @@ namespace GraphConnector.Helpers
                 return new List<int?>();
             }
 
-            var idCollection = userGroup.Members;
-            var members = idCollection?.Cast<int?>()?.ToList();
+            var members = userGroup.Members?.Cast<int?>()?.ToList();
             // Group 2 takes every user account as a member instead of the stored member list, and
             // group 1 takes only internal users. The member list stored for these groups is
             // ignored.
             if (userGroup.ID == 2)
             {
-                members = vault.TryGetUserAccounts()?.Select(ua => (int?)ua?.ID)?.ToList();
+                members = vault.TryGetUserAccounts()?.Select(ua => ua?.ID)?.ToList();
             }
             else if (userGroup.ID == 1)
             {
                 members = vault.TryGetUserAccounts()?
                     .Where(ua => ua?.InternalUser ?? false)
-                    .Select(ua => (int?)ua?.ID)?.ToList();
+                    .Select(ua => ua?.ID)?.ToList();
             }
 
             // This can return null when the member collection or the account lookup yields null.

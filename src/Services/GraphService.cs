@@ -35,7 +35,7 @@ namespace GraphConnector.Services
         public GraphService(IConfigurationProvider configurationProvider)
         {
             // Get current config via configurationProvider or create new one if not provided
-            var currentConfig = configurationProvider?.GetCurrentConfig() ?? new AppConfiguration(); ;
+            var currentConfig = configurationProvider?.GetCurrentConfig() ?? new AppConfiguration();
 
             // Same for ApplicationSettings
             var applicationSettings = currentConfig.ApplicationSettings ?? new ApplicationSettings();
@@ -90,8 +90,7 @@ namespace GraphConnector.Services
 
             try
             {
-                var user = await graphClient.Users[userId].GetAsync();
-                return user;
+                return await graphClient.Users[userId].GetAsync();
             }
             catch (ODataError ex) when (ex.Error?.Code == ItemNotFoundErrorCode)
             {
@@ -114,8 +113,7 @@ namespace GraphConnector.Services
 
             try
             {
-                var group = await graphClient.External.Connections[connectionId].Groups[groupId].GetAsync();
-                return group;
+                return await graphClient.External.Connections[connectionId].Groups[groupId].GetAsync();
             }
             catch (ODataError ex) when (ex.Error?.Code == ItemNotFoundErrorCode)
             {
@@ -132,8 +130,7 @@ namespace GraphConnector.Services
             if (connectionId == null) { throw new ArgumentException("connectionId is required"); }
 
             // Create group
-            var created = await graphClient.External.Connections[connectionId].Groups.PostAsync(group);
-            return created;
+            return await graphClient.External.Connections[connectionId].Groups.PostAsync(group);
         }
 
         /// <summary>
@@ -167,8 +164,7 @@ namespace GraphConnector.Services
 
             try
             {
-                var identity = await graphClient.External.Connections[connectionId].Groups[groupId].Members.PostAsync(member);
-                return identity;
+                return await graphClient.External.Connections[connectionId].Groups[groupId].Members.PostAsync(member);
             }
             catch (ODataError ex) when (ex.Error?.Code == NameAlreadyExistsErrorCode)
             {
@@ -201,8 +197,7 @@ namespace GraphConnector.Services
         {
             // No null check is made here. An id that does not exist surfaces as the SDK's
             // ODataError.
-            var connection = await graphClient.External.Connections[id].GetAsync();
-            return connection;
+            return await graphClient.External.Connections[id].GetAsync();
         }
 
         /// <summary>
@@ -219,8 +214,7 @@ namespace GraphConnector.Services
             };
 
             //https://learn.microsoft.com/en-us/graph/api/externalconnectors-externalconnection-post-connections?view=graph-rest-1.0
-            var created = await graphClient.External.Connections.PostAsync(connection);
-            return created;
+            return await graphClient.External.Connections.PostAsync(connection);
         }
 
 
@@ -230,8 +224,7 @@ namespace GraphConnector.Services
         /// </summary>
         public async Task<ExternalConnectionCollectionResponse> GetConnectionsAsync()
         {
-            var connections = await graphClient.External.Connections.GetAsync();
-            return connections;
+            return await graphClient.External.Connections.GetAsync();
         }
 
         /// <summary>
@@ -332,8 +325,7 @@ namespace GraphConnector.Services
 
             try
             {
-                var schema = await graphClient.External.Connections[connectionId].Schema.GetAsync();
-                return schema;
+                return await graphClient.External.Connections[connectionId].Schema.GetAsync();
             }
             catch (ODataError ex)
             {

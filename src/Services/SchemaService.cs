@@ -65,15 +65,9 @@ namespace GraphConnector.Services
 
             logger?.Debug($"Schema for connection {connectionId} does not yet exist.");
 
-            // Only reached when no schema exists, so the variable now holds the schema to register
-            // rather than one read from Graph.
-            existingSchema = ToSchema(connectionSettings, vault);
-
-            var operationId = graphService?.RegisterSchemaAsync(connectionId, existingSchema)
+            return graphService?.RegisterSchemaAsync(connectionId, ToSchema(connectionSettings, vault))
                 ?.GetAwaiter()
                 .GetResult();
-
-            return operationId;
         }
 
         /// <summary>
@@ -170,9 +164,7 @@ namespace GraphConnector.Services
             // entry throws and stops the whole schema from being built.
             foreach (var propConfig in connectionSettings.GetProperties(vault) ?? new List<SchemaProperty>())
             {
-                var prop = ToProperty(propConfig, vault);
-
-                schema.Properties.Add(prop);
+                schema.Properties.Add(ToProperty(propConfig, vault));
             }
 
             return schema;
@@ -217,7 +209,7 @@ namespace GraphConnector.Services
 
             var type = SchemaHelpers.ToSchemaPropertyType(propDef.DataType);
 
-            var prop = new Property
+            return new Property
             {
                 Name = name,
                 Type = type,
@@ -227,8 +219,6 @@ namespace GraphConnector.Services
                 IsSearchable = propConfig.IsSearchable,
                 Labels = propConfig.Labels
             };
-
-            return prop;
         }
     }
 }

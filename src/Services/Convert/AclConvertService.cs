@@ -78,7 +78,7 @@ public class AclConvertService : IAclConvertService
                 Value = graphUserInfo.GraphUserId
             };
 
-            ((IDictionary<int, Acl>)effectivePermissions).AddOrReplace(adminId, acl);
+            effectivePermissions.AddOrReplace(adminId, acl);
         }
     }
 

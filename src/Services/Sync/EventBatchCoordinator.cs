@@ -417,8 +417,7 @@ namespace GraphConnector.Services.Sync
             {
                 // Any null along the config chain falls back to the default. So does an exception
                 // thrown while reading it, in the catch below.
-                var seconds = _configProvider?.GetCurrentConfig()?.ApplicationSettings?.EventBatchCollectionWindowSeconds ?? DefaultWindowSeconds;
-                return seconds;
+                return _configProvider?.GetCurrentConfig()?.ApplicationSettings?.EventBatchCollectionWindowSeconds ?? DefaultWindowSeconds;
             }
             catch
             {

@@ -436,21 +436,16 @@ namespace GraphConnector.Services.Sync
                     return false;
                 }
 
-                bool success;
-                var dtString = "";
-
-                success = false;
                 loggingContext?.Info("Syncing vault deleted items that match search conditions");
                 // Deleted items are handled before live ones, so an object that is deleted in the
                 // vault is removed before the live pass runs.
-                success = SyncDeletedItems(
+                var success = SyncDeletedItems(
                     connectionSettings,
                     vault,
                     deletedAfter: onlyUpdateMatchingObjects ? modifiedAfter : null,
                     batchSize: batchSize);
 
-                dtString = "Synced deleted items. Now syncing vault items that match search conditions that are not deleted";
-                loggingContext?.Info($"{dtString}");
+                loggingContext?.Info("Synced deleted items. Now syncing vault items that match search conditions that are not deleted");
 
                 success = SyncExistingItems(
                     connectionSettings,

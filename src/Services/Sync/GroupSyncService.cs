@@ -4,8 +4,6 @@ using Microsoft.Graph.Models.ExternalConnectors;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IUserAccount = MFilesAPI.IUserAccount;
-using IUserGroup = MFilesAPI.IUserGroup;
 using UserGroup = MFilesAPI.UserGroup;
 using Vault = MFilesAPI.Vault;
 
@@ -178,7 +176,7 @@ namespace GraphConnector.Services.Sync
 			}
 
 			// Nested contexts make log lines show the vault group ID under the connection ID.
-			using (var loggingContext = parentLoggingContext?.BeginLoggingContext($"{((IUserGroup)group).ID}"))
+			using (var loggingContext = parentLoggingContext?.BeginLoggingContext($"{group.ID}"))
 			{
 				try
 				{
@@ -299,11 +297,11 @@ namespace GraphConnector.Services.Sync
 				throw new ArgumentNullException(nameof(group));
 			}
 
-			using var loggingContext = parentLoggingContext?.BeginLoggingContext($"{((IUserGroup)group).ID}");
+			using var loggingContext = parentLoggingContext?.BeginLoggingContext($"{group.ID}");
 			try
 			{
 				// A failed conversion throws into the catch below, so the group reports false.
-				var graphGroup = group.ToExternalGroup() ?? throw new InvalidOperationException($"Error converting M-Files group {((IUserGroup)group).ID} to Graph external group.");
+				var graphGroup = group.ToExternalGroup() ?? throw new InvalidOperationException($"Error converting M-Files group {group.ID} to Graph external group.");
 
 				parentLoggingContext?.Debug($"Getting members of external user group");
 
@@ -533,8 +531,8 @@ namespace GraphConnector.Services.Sync
 			// The full-control flag counts whatever other roles the account holds. A null account list
 			// gives an empty ID list.
 			var vaultAdminUsers = vault?.TryGetUserAccounts()
-				?.Where(t => ((IUserAccount)t).VaultRoles.HasFlag(MFilesAPI.MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl))
-				.Select(t => (int?)((IUserAccount)t).ID).ToList() ?? new List<int?>();
+				?.Where(t => t.VaultRoles.HasFlag(MFilesAPI.MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl))
+				.Select(t => (int?)t.ID).ToList() ?? new List<int?>();
 
 			return vault.GetGraphGroupMembersIdentities(vaultAdminUsers)?.ToList() ?? Enumerable.Empty<MFilesIdentity>();
 		}
