@@ -18,7 +18,6 @@ using MFiles.VAF.Extensions;
 using MFiles.VAF.Extensions.Dashboards;
 using MFilesAPI;
 using Microsoft.Graph.Models.ODataErrors;
-using Newtonsoft.Json.Linq;
 using NLog;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
@@ -28,7 +27,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Threading.Tasks;
 using Autofac;
 using ExternalConnectionState = Microsoft.Graph.Models.ExternalConnectors.ConnectionState;
 
@@ -927,7 +925,7 @@ public class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguratio
         }
     }
 
-    #endregion Events handlers
+    #endregion Event handlers
 
     #endregion Task processor methods
     

@@ -1,5 +1,3 @@
-using MFiles.VAF.Extensions;
-
 namespace GraphConnector.Constants
 {
     public static class AclLimitations

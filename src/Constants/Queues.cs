@@ -1,7 +1,3 @@
-using GraphConnector.Helpers;
-using MFiles.VAF.Configuration;
-using MFiles.VAF.Extensions;
-
 namespace GraphConnector.Constants
 {
     public static class Queues

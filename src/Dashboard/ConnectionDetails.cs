@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using GraphConnector.Configuration;
-using GraphConnector.Dashboard;
 using GraphConnector.Models;
-using GraphConnector.Services;
-using MFilesAPI;
 
 namespace GraphConnector.Dashboard
 {

@@ -3,10 +3,6 @@ using MFiles.VAF.Configuration.Logging;
 using MFiles.VAF.MultiserverMode;
 using MFilesAPI;
 using System;
-using System.Runtime;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Security.Policy;
 using ExternalConnection = Microsoft.Graph.Models.ExternalConnectors.ExternalConnection;
 
 namespace GraphConnector.Services

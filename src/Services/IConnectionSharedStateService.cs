@@ -1,6 +1,4 @@
 using Microsoft.Graph.Models.ExternalConnectors;
-using GraphConnector.Configuration;
-using GraphConnector.Models;
 using ConnectionState = GraphConnector.Models.ConnectionState;
 using MFilesAPI;
 using System;

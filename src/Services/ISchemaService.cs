@@ -1,10 +1,4 @@
-using Microsoft.Graph;
-using Microsoft.Graph.Models.ExternalConnectors;
-using Microsoft.Kiota.Abstractions.Serialization;
 using MFilesAPI;
-using GraphConnector.Configuration;
-using GraphConnector.Dashboard;
-using GraphConnector.Models;
 
 namespace GraphConnector.Services
 {

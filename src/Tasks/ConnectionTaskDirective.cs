@@ -11,7 +11,7 @@ namespace GraphConnector.Tasks
     public class ConnectionTaskDirective : TaskDirective
     {
         /// <summary>
-        /// The index of the connection in <see cref="GraphConnector.Configuration.AppConfiguration.ConnectionSettings"/>
+        /// The index of the connection in <see cref="GraphConnector.Configuration.AppConfiguration.GetConnectionSettings()"/>
         /// that the directive refers to.
         /// </summary>
         [DataMember]

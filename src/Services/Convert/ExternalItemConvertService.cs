@@ -7,7 +7,6 @@ using GraphConnector.Helpers;
 using MFiles.VAF.Common;
 using Microsoft.Graph.Models.ExternalConnectors;
 using MFiles.VAF.Configuration.Logging;
-using Enumerable = System.Linq.Enumerable;
 using MFiles.VAF.Extensions;
 using MFiles.VAF.Extensions.Dashboards;
 using MFiles.VAF.MetadataCache;

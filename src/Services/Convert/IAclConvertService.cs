@@ -1,6 +1,5 @@
 using Microsoft.Graph.Models.ExternalConnectors;
 using MFilesAPI;
-using System;
 using System.Collections.Generic;
 
 namespace GraphConnector.Services.Convert

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using MFiles.VAF.AppTasks;
-using MFiles.VAF.Configuration.Logging;
 
 namespace GraphConnector.Services.Sync
 {

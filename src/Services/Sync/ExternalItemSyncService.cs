@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Microsoft.Graph.Models.ODataErrors;
-using Microsoft.Graph;
 
 namespace GraphConnector.Services.Sync
 {
@@ -67,7 +66,7 @@ namespace GraphConnector.Services.Sync
         }
         #endregion Constructor
 
-        #region ISyncService implementation
+        #region IExternalItemSyncService implementation
 
         /// <inheritdoc />
         public bool DeleteAllItems(string connectionId, Vault vault)
@@ -252,7 +251,7 @@ namespace GraphConnector.Services.Sync
             using var logger = _logger?.BeginLoggingContext($"{connectionId}");
             try
             {
-                // Convert the ObjectVersionEx to an ExternalItem
+                // Convert the ObjVerEx to an ExternalItem
                 var item = _itemConvertService?.ConvertObjectToExternalItem(
                     obj,
                     connectionId,
@@ -352,13 +351,13 @@ namespace GraphConnector.Services.Sync
             return success;
         }
 
-        #endregion ISyncService implementation
+        #endregion IExternalItemSyncService implementation
 
         #region Private methods
         /// <summary>
-        /// Deletes all ExternalItem s from the external connection.
+        /// Deletes all ExternalItems from the external connection.
         /// </summary>
-        /// <param name="connectionId">The connection to delete the ExternalItem s from.</param>
+        /// <param name="connectionId">The connection to delete the ExternalItems from.</param>
         /// <param name="vault">The Vault.</param>
         /// <param name="batchSize">The batch size.</param>
         /// <returns>False if the operation was not successful.</returns>
@@ -405,7 +404,7 @@ namespace GraphConnector.Services.Sync
         /// <param name="vault">The Vault.</param>
         /// <param name="modifiedAfter">Modified after timestamp.</param>
         /// <param name="batchSize">The batch size.</param>
-        /// <param name="onlyUpdateMatchingObjects">Boolean flag indicating whether it should update only matching obj s.</param>
+        /// <param name="onlyUpdateMatchingObjects">Boolean flag indicating whether it should update only matching objects.</param>
         /// <returns>False if the operation was not successful.</returns>
         private bool SyncItems(
             string connectionId,
@@ -867,7 +866,7 @@ namespace GraphConnector.Services.Sync
             using var logger = _logger?.BeginLoggingContext(parentLoggingContext, $"{objId}");
             try
             {
-                // Convert the ObjectVersionEx to an ExternalItem
+                // Convert the ObjVerEx to an ExternalItem
                 var item = _itemConvertService?.ConvertObjectToExternalItem(
                     obj, 
                     connectionId, 

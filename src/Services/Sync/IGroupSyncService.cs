@@ -1,5 +1,4 @@
 using MFilesAPI;
-using GraphConnector.Configuration;
 
 namespace GraphConnector.Services.Sync
 {
