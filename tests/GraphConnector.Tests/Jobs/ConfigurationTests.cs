@@ -1,4 +1,4 @@
-// Jobs 2, 3 and 16: the dashboard, saving a configuration and log masking, through the host.
+// The dashboard, saving a configuration and log masking, through the host.
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -17,7 +17,7 @@ namespace GraphConnector.Tests.Jobs
 
         public ConfigurationTests(GraphFixture graph) => this.graph = graph;
 
-        /// <summary>Job 2: each state shows its name and the commands it allows, next to the asynchronous operations
+        /// <summary>Each state shows its name and the commands it allows, next to the asynchronous operations
         /// and logging panels.</summary>
         [Theory]
         [InlineData(ConnectionState.Draft, "Draft", "Create0")]
@@ -42,7 +42,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Contains($"Logging is enabled. Log file: {h.LogDir}/graphconnector.log", html);
         }
 
-        /// <summary>Jobs 2 and 3 (issue 5): an invalid connection shows its errors and no commands, and saving it is
+        /// <summary>An invalid connection shows its errors and no commands, and saving it is
         /// refused with its "Error in Connection (i)" messages.</summary>
         [Fact]
         public void Invalid_connection_shows_its_errors_and_cannot_be_saved()
@@ -66,7 +66,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Contains(errors, e => e.Contains("Please configure at least one search condition for Vault documents."));
         }
 
-        /// <summary>Job 3: before creation the details and properties can change; once created, the ID, name,
+        /// <summary>Before creation the details and properties can change; once created, the ID, name,
         /// description and object type are locked and the conditions can't be emptied; once the schema is registered
         /// the properties are locked too.</summary>
         [Fact]
@@ -96,7 +96,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.NotEmpty(h.Save(c => c["Connection1"]["Id"] = "RenamedDocs"));
         }
 
-        /// <summary>Job 3: changed search conditions queue DeleteNonMatchingAdditionalSearchItems, which removes the items
+        /// <summary>Changed search conditions queue DeleteNonMatchingAdditionalSearchItems, which removes the items
         /// that no longer match and then syncs: of Project = Alpha (0-1, 0-5), only 0-5 has more than five pages.</summary>
         [Fact]
         public void Changed_conditions_remove_the_items_that_no_longer_match()
@@ -114,7 +114,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Equal(new[] { "0-5" }, h.ItemIds);
         }
 
-        /// <summary>Job 16: an identity in a log message ("Added as member" of the group sync, at Debug) is masked by the
+        /// <summary>An identity in a log message ("Added as member" of the group sync, at Debug) is masked by the
         /// sensitivity level and flags, in the connection's own log file.</summary>
         [Theory]
         [InlineData("Medium", "HIDE_USER_EMAILS", JobHost.Bob)]
@@ -137,7 +137,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.DoesNotContain("Added as member", h.Log("default"));
         }
 
-        /// <summary>Job 16 in a new process: the application and its libraries loaded afresh, so that no flag has been
+        /// <summary>Log masking in a new process: the application and its libraries loaded afresh, so that no flag has been
         /// touched before. The first masked identity of the run honours the configured flag too.</summary>
         [Fact]
         public void Log_masks_the_first_identity_of_a_new_process()

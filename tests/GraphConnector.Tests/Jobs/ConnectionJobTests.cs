@@ -1,4 +1,4 @@
-// Jobs 5 to 9, 13 and 14: the dashboard commands and the ingested items count, run through the host.
+// The dashboard commands and the ingested items count, run through the host.
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -37,7 +37,7 @@ namespace GraphConnector.Tests.Jobs
             c["Connection1"]["Properties"] = properties.DeepClone();
         }
 
-        /// <summary>Job 5: with the connection created, Register Schema sends the configured properties plus filename,
+        /// <summary>With the connection created, Register Schema sends the configured properties plus filename,
         /// extension, url and icon url, waits for Graph's operation and ends Active.</summary>
         [Fact]
         public async Task Register_schema_sends_the_configured_properties_and_waits_for_graph()
@@ -58,7 +58,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Equal(new[] { "fileName", "fileExtension", "url", "iconUrl", "title", "createdBy" }, schema.SelectMany(p => p["labels"]?.AsArray() ?? new()).Select(l => (string)l));
         }
 
-        /// <summary>Job 5 after a failure: a schema that Graph rejects leaves ErrorInSchemaRegistration, with Register
+        /// <summary>Register Schema after a failure: a schema that Graph rejects leaves ErrorInSchemaRegistration, with Register
         /// Schema offered and the properties still editable; the corrected schema then registers.</summary>
         [Fact]
         public void Register_schema_again_after_graph_rejected_it()
@@ -78,7 +78,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.NotNull(h.Connection.Schema);
         }
 
-        /// <summary>Job 6: matching objects become items with text content, a per-user ACL (deny for users that can't
+        /// <summary>Matching objects become items with text content, a per-user ACL (deny for users that can't
         /// see, the vault admin granted when configured), properties and activities; deleted and non-matching ones don't.</summary>
         [Theory]
         [InlineData(true)]
@@ -110,7 +110,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Contains(h.Connection.Items["0-1"].Body["activities"].AsArray(), a => (string)a["performedBy"]["id"] == JobHost.Bob);
         }
 
-        /// <summary>Job 7: Sync ACLs updates the permissions of the matching items of every Active connection and
+        /// <summary>Sync ACLs updates the permissions of the matching items of every Active connection and
         /// passes over connections that are not Active.</summary>
         [Fact]
         public void Sync_acls_updates_item_permissions()
@@ -125,7 +125,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Equal(new[] { JobHost.Id }, h.Graph.State.Connections.Keys);
         }
 
-        /// <summary>Jobs 8 and 9: Purge Data removes the items and keeps the connection; Delete All deletes the connection.</summary>
+        /// <summary>Purge Data removes the items and keeps the connection; Delete All deletes the connection.</summary>
         [Fact]
         public void Purge_then_delete_all()
         {
@@ -141,7 +141,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Equal(ConnectionState.Deleted, h.State);
         }
 
-        /// <summary>Job 13: the refresh stores Graph's ingested items count, which the dashboard shows as Synced Items.</summary>
+        /// <summary>The refresh stores Graph's ingested items count, which the dashboard shows as Synced Items.</summary>
         [Fact]
         public void Refresh_ingested_items_count_shows_on_the_dashboard()
         {
@@ -156,7 +156,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Equal(2L, SharedSettingsHelper.Get<long?>(h.Vault, "GraphConnector.VaultApplication", JobHost.Id + ".IngestedItemsCount"));
         }
 
-        /// <summary>Job 14: with batch mode off, sync, a check-in event (sent at once, without a batch window) and purge
+        /// <summary>With batch mode off, sync, a check-in event (sent at once, without a batch window) and purge
         /// give the same items through single calls.</summary>
         [Fact]
         public void Batch_mode_off_gives_the_same_results_through_single_calls()

@@ -1,4 +1,4 @@
-// Jobs 10 to 12: vault events and the recurring schedules, run through the host.
+// Vault events and the recurring schedules, run through the host.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +21,7 @@ namespace GraphConnector.Tests.Jobs
             vault.AddObject(0, id).AddVersion(vault, new Dictionary<int, object> { [0] = "Doc " + id, [1020] = project },
                 files.ToDictionary(f => f, f => "Text of " + f), DateTime.UtcNow, 2);
 
-        /// <summary>Jobs 10 and 11: after a full sync of the earlier state, a new matching single-file document is
+        /// <summary>After a full sync of the earlier state, a new matching single-file document is
         /// upserted once the batch window closes, while a document that stops matching in its latest version
         /// (example 0-2), a deleted one and a destroyed one are removed; a multi-file document is passed over.</summary>
         [Fact]
@@ -63,7 +63,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Empty(h.ItemIds);
         }
 
-        /// <summary>Job 12: a configured frequency (quick sync and the ACL sync nested in AclSync) queues its task when
+        /// <summary>A configured frequency (quick sync and the ACL sync nested in AclSync) queues its task when
         /// its interval passes; run-now queues a scheduled task at once.</summary>
         [Fact]
         public void Scheduled_syncs_run_on_their_frequency_or_at_once()

@@ -1,4 +1,4 @@
-// Job 15 (../shared/jobs.md): Graph retries, through the activation as the host runs it.
+// Graph retries, through the activation as the host runs it.
 using System;
 using System.Diagnostics;
 using GraphConnector.Models;

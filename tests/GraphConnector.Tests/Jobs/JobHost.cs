@@ -1,4 +1,4 @@
-// Shared by the job tests (../shared/jobs.md): the Graph stand-in with the example directory, and the
+// Shared by the job tests: the Graph stand-in with the example directory, and the
 // framework host over the example vault and configuration, running a licensed VaultApplication.
 using System;
 using System.Collections.Generic;

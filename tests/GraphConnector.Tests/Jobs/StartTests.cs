@@ -1,4 +1,4 @@
-// Jobs 1, 4 and 17 through the example program (the start), as an administrator runs it.
+// Tests through the example program (the start), as an administrator runs it.
 using System.IO;
 using System.Linq;
 using GraphConnector.Example;
@@ -26,7 +26,7 @@ namespace GraphConnector.Tests.Jobs
         private static string Html(string output) =>
             output.Substring(output.IndexOf("<html>"), output.IndexOf("</html>") - output.IndexOf("<html>"));
 
-        /// <summary>Jobs 1 and 17: the plain application starts and loads its configuration, but without a licence
+        /// <summary>The plain application starts and loads its configuration, but without a licence
         /// its commands refuse, its tasks and events do nothing and the dashboard shows the overview only.</summary>
         [Fact]
         public void Unlicensed_application_starts_and_refuses_every_job()
@@ -47,7 +47,7 @@ namespace GraphConnector.Tests.Jobs
             Assert.Empty(h.Graph.State.Connections);
         }
 
-        /// <summary>Job 4 (and issue 5): Activate Connection queues its task, which creates the connection, syncs the
+        /// <summary>Activate Connection queues its task, which creates the connection, syncs the
         /// vault's groups with their members mapped to Graph users and the admin group "0", then registers the schema.</summary>
         [Fact]
         public void Activate_connection_creates_it_with_groups_and_schema()
