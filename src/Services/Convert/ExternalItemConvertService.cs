@@ -381,9 +381,6 @@ namespace GraphConnector.Services.Convert
                     properties.AdditionalData[resolvedSchemaName] = obj.Properties.TryGetProperty(propertyDef.ID, out PropertyValue propertyValue) && propertyValue != null ? SchemaHelpers.ToSchemaPropertyValue(propertyValue.TypedValue) : null;
                 }
             }
-            {
-                SchemaHelpers.ValidatePropertyWithLabelExists(schema, Label.Title, out var titleProperty);
-            }
         }
         
         private static void SetUrlProperty(ObjVerEx obj, Schema schema, Properties properties)
